@@ -1,0 +1,369 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using NATS.Client;
+using NBomber.Contracts.Cluster;
+using NBomber.Contracts.Stats;
+using NBomber.Extensions.Internal;
+using NBomber.Infra;
+using NBomber.Infra.Operation;
+
+namespace NBomber.DomainServices.Cluster.Coordinator
+{
+    internal static partial class CordClient
+    {
+        /// <summary>
+        /// The NATS implementation returns communication failures as Error results carrying an
+        /// IFault instead of throwing.
+        /// </summary>
+        internal interface ICordClient : IDisposable
+        {
+            IConnection Connection { get; }
+            string ClientId { get; }
+
+            void Init();
+            void ResetSession(IGlobalDependency dep, string sessionId);
+
+            Task<FSharpResult<Unit, Errors.IFault>> Reply<T>(string topic, T payload);
+            Task<FSharpResult<Unit, Errors.IFault>> PublishAgentCommand(AgentCommand command);
+            Task<FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>> GetAvailableAgents(TimeSpan timeout);
+            Task<FSharpResult<Unit, Errors.IFault>> WaitOnAgentsInit(FSharpList<AgentNodeInfo> agents);
+            Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout, TimeSpan retryDelay, TimeSpan responseWait);
+            Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout);
+            Task<FSharpResult<AgentRealtimeStats, Errors.IFault>> GetRealtimeStats(AgentNodeInfo agent, TimeSpan duration, TimeSpan timeout);
+            Task<FSharpResult<NodeStats, Errors.IFault>> GetFinalStats(AgentNodeInfo agent, TimeSpan timeout);
+        }
+
+        /// <summary>
+        /// These are immutable ids and topic names for one coordinator, built by createSettings.
+        /// </summary>
+        internal sealed class NatsCordSettings
+        {
+            internal NatsCordSettings(string clientId, string sessionId, string agentsTopic, string statsTopic, string clusterTopic)
+            {
+                ClientId = clientId;
+                SessionId = sessionId;
+                AgentsTopic = agentsTopic;
+                StatsTopic = statsTopic;
+                ClusterTopic = clusterTopic;
+            }
+
+            internal string ClientId { get; }
+            internal string SessionId { get; }
+            internal string AgentsTopic { get; }
+            internal string StatsTopic { get; }
+            internal string ClusterTopic { get; }
+        }
+
+        [Serializable]
+        internal partial class NatsCordClient : ICordClient
+        {
+            private readonly NatsCordSettings settings;
+            private readonly IConnection natsClient;
+
+            private string _sessionId;
+            private IGlobalDependency _dep;
+
+            public NatsCordClient(NatsCordSettings settings, IConnection natsClient)
+            {
+                this.settings = settings;
+                this.natsClient = natsClient;
+            }
+
+            internal void subscribeOnTopics()
+            {
+                var sub = natsClient.SubscribeAsync(settings.ClusterTopic, (sender, args) =>
+                {
+                    // _dep is read when a message arrives, so logging uses whatever dependency
+                    // ResetSession last set.
+                    LogExt.LogInfoMsg(_dep, $"client <{settings.ClientId}> received command from Agent");
+                    LogExt.LogInfoMsg(_dep, $"topic: {args.Message.Subject}");
+                    LogExt.LogInfoMsg(_dep, $"payload: {MsgPack.deserializeToJson(args.Message.Data)}");
+                });
+
+                // This second subscription uses the client id itself as the subject, so agents can
+                // address this coordinator directly. Both handlers only log.
+                var sub2 = natsClient.SubscribeAsync(settings.ClientId, (_, args) =>
+                {
+                    LogExt.LogInfoMsg(_dep, $"client <{settings.ClientId}> received command from Agent");
+                    LogExt.LogInfoMsg(_dep, $"topic: {args.Message.Subject}");
+                    LogExt.LogInfoMsg(_dep, $"payload: {MsgPack.deserializeToJson(args.Message.Data)}");
+                });
+            }
+
+            public IConnection Connection => natsClient;
+            public string ClientId => settings.ClientId;
+
+            public void Init()
+            {
+                // Each call adds new subscriptions, so calling Init twice logs every message
+                // twice.
+                subscribeOnTopics();
+            }
+
+            /// <summary>
+            /// This replaces the logging dependency and session id only; existing subscriptions are
+            /// kept.
+            /// </summary>
+            public void ResetSession(IGlobalDependency dep, string sessionId)
+            {
+                _dep = dep;
+                _sessionId = sessionId;
+            }
+
+            public Task<FSharpResult<Unit, Errors.IFault>> Reply<T>(string topic, T payload)
+            {
+                try
+                {
+                    // This is a plain publish. Ok means the message was handed to the connection,
+                    // not that any agent received it. Exceptions are returned as
+                    // CommunicationError instead of propagating.
+                    natsClient.Publish(new Msg(topic, MsgPack.serialize(payload)));
+                    return Task.FromResult(FSharpResult<Unit, Errors.IFault>.NewOk(null));
+                }
+                catch (Exception ex)
+                {
+                    LogExt.LogFatal(_dep, ex, "CommunicationError: " + nameof(NatsCordClient) + "." + nameof(Reply));
+                    return Task.FromResult(FSharpResult<Unit, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(ex)));
+                }
+            }
+
+            public Task<FSharpResult<Unit, Errors.IFault>> PublishAgentCommand(AgentCommand command)
+            {
+                return Retry.retryDuring(
+                    Constants.Cluster.RESPONSE_TIMEOUT,
+                    Constants.ONE_SEC,
+                    FSharpFunc<Unit, Task<FSharpResult<Unit, Errors.IFault>>>.FromConverter(_ =>
+                    {
+                        try
+                        {
+                            string topic;
+                            switch (command.Type)
+                            {
+                                case AgentCommandType.Publish:
+                                case AgentCommandType.Pause:
+                                case AgentCommandType.Resume:
+                                    topic = settings.AgentsTopic;
+                                    break;
+                                default:
+                                    // Command types other than Publish, Pause and Resume throw
+                                    // here. The catch below logs the exception and returns it as a
+                                    // CommunicationError fault.
+                                    throw new Exception($"Unknown command {command}");
+                            }
+
+                            // Reply returns an already completed task, so .Result does not block
+                            // here.
+                            var result = Reply(topic, command).Result;
+                            return Task.FromResult(result);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogExt.LogFatal(_dep, ex, $"{nameof(NatsCordClient)}.{nameof(PublishAgentCommand)}");
+                            return Task.FromResult(FSharpResult<Unit, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(ex)));
+                        }
+                    }),
+                    null);
+            }
+
+            public Task<FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>> GetAvailableAgents(TimeSpan timeout)
+            {
+                return Retry.retryDuring(
+                    timeout,
+                    Constants.ONE_SEC,
+                    FSharpFunc<Unit, Task<FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>>>.FromConverter(async _ =>
+                    {
+                        try
+                        {
+                            var resQueue = new ConcurrentQueue<Msg>();
+
+                            // Disposing the subscription when the block exits stops queueing, so
+                            // replies arriving after the window are not counted.
+                            using (var sub = natsClient.SubscribeAsync(settings.StatsTopic, (sender, args) =>
+                                resQueue.Enqueue(args.Message)))
+                            {
+                                var agents = new List<AgentNodeInfo>();
+                                var stopwatch = Stopwatch.StartNew();
+
+                                // Keeps listening for the whole timeout instead of stopping at the
+                                // first reply, because the number of agents is not known in
+                                // advance. Every message on the stats topic in that window is
+                                // collected.
+                                while (stopwatch.Elapsed < timeout)
+                                {
+                                    if (resQueue.TryDequeue(out var queueItem))
+                                    {
+                                        var response = MsgPack.deserialize<AgentNodeInfo>(queueItem.Data);
+                                        agents.Add(response);
+                                    }
+                                    else
+                                    {
+                                        // The 10 ms pause when the queue is empty keeps the loop
+                                        // from spinning.
+                                        await Task.Delay(TimeSpan.FromMilliseconds(10.0));
+                                    }
+                                }
+
+                                // An agent that replied several times is counted once, using its
+                                // first reply. Agents whose current operation is not None are
+                                // dropped. If nobody replied, an empty list is returned as Ok, not
+                                // as an error.
+                                var available = agents
+                                    .GroupBy(x => x.AgentId)
+                                    .Select(g => g.First())
+                                    .Where(x => x.NodeInfo.CurrentOperation == OperationType.None);
+
+                                return FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>.NewOk(ListModule.OfSeq(available));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            LogExt.LogFatal(_dep, ex, $"{nameof(NatsCordClient)}.{nameof(GetAvailableAgents)}");
+                            return FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(ex));
+                        }
+                    }),
+                    null);
+            }
+
+            public async Task<FSharpResult<Unit, Errors.IFault>> WaitOnAgentsInit(FSharpList<AgentNodeInfo> agents)
+            {
+                var earlyStop = false;
+                var result = FSharpResult<Unit, Errors.IFault>.NewOk(null);
+                var counter = 0;
+
+                using (var sub = natsClient.SubscribeAsync(settings.AgentsTopic, (_, args) =>
+                {
+                    var res = MsgPack.deserialize<AgentCommandResponse>(args.Message.Data);
+
+                    if (res.IsSuccess && res.Response.Equals(AgentResponse.ReadyForTest)
+                        && agents.Any(x => x.NodeInfo.CurrentOperation == OperationType.None))
+                    {
+                        Interlocked.Increment(ref counter);
+                    }
+                    else if (res.IsError)
+                    {
+                        // An error reply's fault becomes the result and stops the wait. Successful
+                        // replies other than ReadyForTest are neither counted nor treated as
+                        // errors.
+                        result = FSharpResult<Unit, Errors.IFault>.NewError(res.Fault);
+                        earlyStop = true;
+                    }
+                }))
+                {
+                    // Ends when the count of ReadyForTest replies equals the number of agents, or
+                    // as soon as an error reply arrives, polling every 20 ms. The counter is read
+                    // with Volatile because the subscription handler increments it on another
+                    // thread.
+                    while (!earlyStop && Volatile.Read(ref counter) != agents.Length)
+                    {
+                        await Task.Delay(20);
+                    }
+                }
+
+                return result;
+            }
+
+            /// AWAIT UNTIL ALL AGENTS ARE READY TO START TEST
+            public Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout, TimeSpan retryDelay, TimeSpan responseWait)
+            {
+                // Each attempt calls WaitOnAgentsInit afresh, which subscribes again and counts
+                // ReadyForTest replies from zero.
+                return Retry.retryDuring(
+                    timeout,
+                    retryDelay,
+                    FSharpFunc<Unit, Task<FSharpResult<Unit, Errors.IFault>>>.FromConverter(async _ =>
+                    {
+                        var res = await WaitOnAgentsInit(agents);
+                        return res;
+                    }),
+                    null);
+            }
+
+            public Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout)
+            {
+                // The defaults are a one-second retry delay and RESPONSE_TIMEOUT as the response
+                // wait.
+                return ((ICordClient)this).WaitOnAllAgentsReady(agents, timeout, Constants.ONE_SEC, Constants.Cluster.RESPONSE_TIMEOUT);
+            }
+
+            public Task<FSharpResult<AgentRealtimeStats, Errors.IFault>> GetRealtimeStats(AgentNodeInfo agent, TimeSpan duration, TimeSpan timeout)
+            {
+                return Retry.retryDuring(
+                    timeout,
+                    Constants.THREE_SEC,
+                    FSharpFunc<Unit, Task<FSharpResult<AgentRealtimeStats, Errors.IFault>>>.FromConverter(async _ =>
+                    {
+                        try
+                        {
+                            var req = AgentPayload.request(
+                                AgentPayloadRequest.NewRealtimeStats((uint)duration.TotalSeconds),
+                                agent.SessionId);
+
+                            // The same timeout bounds each request's wait for a reply and the
+                            // retry window, converted to whole milliseconds: 1.5 s becomes 1500. A
+                            // request with no reply throws and ends up as CommunicationError.
+                            var msg = await natsClient.RequestAsync(settings.AgentsTopic, MsgPack.serialize(req), (int)timeout.TotalMilliseconds);
+                            var res = MsgPack.deserialize<AgentRealtimeStats>(msg.Data);
+
+                            return FSharpResult<AgentRealtimeStats, Errors.IFault>.NewOk(res);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogExt.LogFatal(_dep, ex, nameof(NatsCordClient) + "." + nameof(GetRealtimeStats));
+                            return FSharpResult<AgentRealtimeStats, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(ex));
+                        }
+                    }),
+                    null);
+            }
+
+            public Task<FSharpResult<NodeStats, Errors.IFault>> GetFinalStats(AgentNodeInfo agent, TimeSpan timeout)
+            {
+                return Retry.retryDuring(
+                    timeout,
+                    Constants.THREE_SEC,
+                    FSharpFunc<Unit, Task<FSharpResult<NodeStats, Errors.IFault>>>.FromConverter(async _ =>
+                    {
+                        try
+                        {
+                            var req = AgentPayload.request(AgentPayloadRequest.FinalStats, agent.SessionId);
+
+                            // As in GetRealtimeStats, one timeout serves both the per-request wait
+                            // and the retry window.
+                            var msg = await natsClient.RequestAsync(settings.AgentsTopic, MsgPack.serialize(req), (int)timeout.TotalMilliseconds);
+                            var res = MsgPack.deserialize<NodeStats>(msg.Data);
+
+                            return FSharpResult<NodeStats, Errors.IFault>.NewOk(res);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogExt.LogFatal(_dep, ex, nameof(NatsCordClient) + "." + nameof(GetFinalStats));
+                            return FSharpResult<NodeStats, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(ex));
+                        }
+                    }),
+                    null);
+            }
+        }
+
+        [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic", Justification = "no reason for it")]
+        internal static NatsCordSettings createSettings(string clusterId, string sessionId)
+        {
+            // The "N" format gives 32 hex digits with no hyphens, so the id looks like
+            // coordinator_ followed by those digits.
+            var guid = Guid.NewGuid().ToString("N");
+
+            return new NatsCordSettings(
+                clientId: $"coordinator_{guid}",
+                sessionId: sessionId,
+                agentsTopic: "clusters" + "/" + $"{clusterId}" + "/" + "agents/commands",
+                statsTopic: "clusters" + "/" + $"{clusterId}" + "/" + "stats",
+                clusterTopic: "clusters" + "/" + $"{clusterId}" + "/" + "commands");
+        }
+    }
+}
