@@ -88,7 +88,7 @@ namespace NBomber.Contracts
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentNodeInfo, string>, Unit, string, string, AgentNodeInfo>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentNodeInfo, string>, Unit, string, string, AgentNodeInfo>("%+A")).Invoke(this);
             }
 
             public int CompareTo(AgentNodeInfo obj)
@@ -268,7 +268,7 @@ namespace NBomber.Contracts
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentsSessionArgs, string>, Unit, string, string, AgentsSessionArgs>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentsSessionArgs, string>, Unit, string, string, AgentsSessionArgs>("%+A")).Invoke(this);
             }
 
             public int CompareTo(AgentsSessionArgs obj)
@@ -465,7 +465,7 @@ namespace NBomber.Contracts
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentRealtimeStats, string>, Unit, string, string, AgentRealtimeStats>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentRealtimeStats, string>, Unit, string, string, AgentRealtimeStats>("%+A")).Invoke(this);
             }
 
             public int CompareTo(AgentRealtimeStats obj)
@@ -702,12 +702,12 @@ namespace NBomber.Contracts
             [SpecialName,DebuggerNonUserCode]
             internal object __DebugDisplay()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<ClusterCommand, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<ClusterCommand, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
             }
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<ClusterCommand, string>, Unit, string, string, ClusterCommand>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<ClusterCommand, string>, Unit, string, string, ClusterCommand>("%+A")).Invoke(this);
             }
 
             public int CompareTo(ClusterCommand obj)
@@ -1191,12 +1191,12 @@ namespace NBomber.Contracts
             [DebuggerNonUserCode,SpecialName]
             internal object __DebugDisplay()
             {
-                return PrintfModule.PrintFormatToString<FSharpFunc<AgentCommand, string>>(new PrintfFormat<FSharpFunc<AgentCommand, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<AgentCommand, string>>(new PrintfFormat<FSharpFunc<AgentCommand, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
             }
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentCommand, string>, Unit, string, string, AgentCommand>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<AgentCommand, string>, Unit, string, string, AgentCommand>("%+A")).Invoke(this);
             }
 
             public int CompareTo(AgentCommand obj)
@@ -1567,12 +1567,12 @@ namespace NBomber.Contracts
             [DebuggerNonUserCode,SpecialName]
             internal object __DebugDisplay()
             {
-                return PrintfModule.PrintFormatToString<FSharpFunc<CoordinatorCommand, string>>(new PrintfFormat<FSharpFunc<CoordinatorCommand, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<CoordinatorCommand, string>>(new PrintfFormat<FSharpFunc<CoordinatorCommand, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
             }
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<CoordinatorCommand, string>, Unit, string, string, CoordinatorCommand>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<CoordinatorCommand, string>, Unit, string, string, CoordinatorCommand>("%+A")).Invoke(this);
             }
 
             public int CompareTo(CoordinatorCommand obj)
@@ -1694,12 +1694,12 @@ namespace NBomber.Contracts
             [DebuggerNonUserCode,SpecialName]
             internal object __DebugDisplay()
             {
-                return PrintfModule.PrintFormatToString<FSharpFunc<CoordinatorCommandResult, string>>(new PrintfFormat<FSharpFunc<CoordinatorCommandResult, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<CoordinatorCommandResult, string>>(new PrintfFormat<FSharpFunc<CoordinatorCommandResult, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
             }
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<CoordinatorCommandResult, string>, Unit, string, string, CoordinatorCommandResult>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<CoordinatorCommandResult, string>, Unit, string, string, CoordinatorCommandResult>("%+A")).Invoke(this);
             }
 
             /// <summary>
@@ -1848,7 +1848,7 @@ namespace NBomber.Contracts
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<MessageHeaders, string>, Unit, string, string, MessageHeaders>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<MessageHeaders, string>, Unit, string, string, MessageHeaders>("%+A")).Invoke(this);
             }
 
             public int CompareTo(MessageHeaders obj)
@@ -2003,7 +2003,7 @@ namespace NBomber.Contracts
 
             public override string ToString()
             {
-                return PrintfModule.PrintFormatToString(new PrintfFormat<FSharpFunc<Message<T>, string>, Unit, string, string, Message<T>>("%+A")).Invoke(this);
+                return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<Message<T>, string>, Unit, string, string, Message<T>>("%+A")).Invoke(this);
             }
 
             public int CompareTo(Message<T> obj)

@@ -8,6 +8,7 @@ using NBomber.Contracts.Metrics;
 using NBomber.Contracts.Stats;
 using NBomber.Extensions.Internal;
 using Microsoft.FSharp.Core;
+using String = System.String;
 
 internal static partial class ThresholdParser
 {

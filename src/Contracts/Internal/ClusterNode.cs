@@ -15,7 +15,7 @@ namespace NBomber.Contracts.Internal
     /// </summary>
     [Serializable]
     [CompilationMapping(SourceConstructFlags.RecordType)]
-    public sealed class ClusterNode : IEquatable<ClusterNode>, IStructuralEquatable, IComparable<ClusterNode>, IComparable, IStructuralComparable
+    internal sealed class ClusterNode : IEquatable<ClusterNode>, IStructuralEquatable, IComparable<ClusterNode>, IComparable, IStructuralComparable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal readonly string _nodeId;

@@ -16,7 +16,7 @@ namespace NBomber.Contracts.Internal
     /// </summary>
     [Serializable]
     [CompilationMapping(SourceConstructFlags.RecordType)]
-    public sealed class NodeSessionResult: IEquatable<NodeSessionResult>, IStructuralEquatable
+    internal sealed class NodeSessionResult: IEquatable<NodeSessionResult>, IStructuralEquatable
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal NBomber.Contracts.Stats.NodeStats finalStats;
@@ -25,7 +25,7 @@ namespace NBomber.Contracts.Internal
         internal TimeLineHistoryRecord[] timeLineHistory;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal NBomber.Contracts.Stats.MetricStats[] metrics;
+        internal NBomber.Contracts.Metrics.MetricStats[] metrics;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal HintResult[] hints;
@@ -41,7 +41,7 @@ namespace NBomber.Contracts.Internal
         /// ToString reads them through reflection.
         /// </summary>
         [DynamicDependency(DynamicallyAccessedMemberTypes.PublicFields | DynamicallyAccessedMemberTypes.NonPublicFields | DynamicallyAccessedMemberTypes.PublicProperties | DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(NodeSessionResult))]
-        public NodeSessionResult(NBomber.Contracts.Stats.NodeStats finalStats, TimeLineHistoryRecord[] timeLineHistory, NBomber.Contracts.Stats.MetricStats[] metrics, HintResult[] hints, NBomber.Configuration.NBomberConfig nBomberConfig, FSharpList<ClusterNode> clusterNodes)
+        public NodeSessionResult(NBomber.Contracts.Stats.NodeStats finalStats, TimeLineHistoryRecord[] timeLineHistory, NBomber.Contracts.Metrics.MetricStats[] metrics, HintResult[] hints, NBomber.Configuration.NBomberConfig nBomberConfig, FSharpList<ClusterNode> clusterNodes)
         {
             this.finalStats = finalStats;
             this.timeLineHistory = timeLineHistory;
@@ -70,7 +70,7 @@ namespace NBomber.Contracts.Internal
         }
 
         [CompilationMapping(SourceConstructFlags.Field, 2)]
-        public NBomber.Contracts.Stats.MetricStats[] Metrics
+        public NBomber.Contracts.Metrics.MetricStats[] Metrics
         {
             [DebuggerNonUserCode]
             get => this.metrics;
@@ -123,7 +123,7 @@ namespace NBomber.Contracts.Internal
             // Arrays are hashed element by element through the comparer, so two separately built
             // arrays with equal contents hash alike.
             tmpHash = (-1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<HintResult[]>(comp, this.hints) + ((tmpHash << 6) + (tmpHash >> 2))));
-            tmpHash = (-1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<NBomber.Contracts.Stats.MetricStats[]>(comp, this.metrics) + ((tmpHash << 6) + (tmpHash >> 2))));
+            tmpHash = (-1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<NBomber.Contracts.Metrics.MetricStats[]>(comp, this.metrics) + ((tmpHash << 6) + (tmpHash >> 2))));
             tmpHash = (-1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<TimeLineHistoryRecord[]>(comp, this.timeLineHistory) + ((tmpHash << 6) + (tmpHash >> 2))));
             return (-1640531527 + (this.finalStats.GetHashCode(comp) + ((tmpHash << 6) + (tmpHash >> 2))));
         }
@@ -159,7 +159,7 @@ namespace NBomber.Contracts.Internal
                     if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<TimeLineHistoryRecord[]>(comp, nodeSessionResult.timeLineHistory, nodeSessionResult2.timeLineHistory))
                     {
                         bool flag3;
-                        if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<NBomber.Contracts.Stats.MetricStats[]>(comp, nodeSessionResult.metrics, nodeSessionResult2.metrics))
+                        if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<NBomber.Contracts.Metrics.MetricStats[]>(comp, nodeSessionResult.metrics, nodeSessionResult2.metrics))
                         {
                             bool flag4;
                             if (LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<HintResult[]>(comp, nodeSessionResult.hints, nodeSessionResult2.hints))
@@ -212,14 +212,14 @@ namespace NBomber.Contracts.Internal
         /// is empty, so consumers can iterate them without null checks.
         /// </summary>
         public static NodeSessionResult empty(NBomber.Contracts.Stats.TestInfo testInfo, NBomber.Contracts.Stats.NodeInfo nodeInfo, NBomber.Configuration.NBomberConfig nbConfig)
-        => new NodeSessionResult(new NBomber.Contracts.Stats.NodeStats(NBomber.Contracts.Stats.NodeStats.empty.ScenarioStats, NBomber.Contracts.Stats.NodeStats.empty.Thresholds, NBomber.Contracts.Stats.NodeStats.empty.PluginStats, nodeInfo, testInfo, NBomber.Contracts.Stats.NodeStats.empty.ReportFiles, NBomber.Contracts.Stats.NodeStats.empty.AllRequestCount, NBomber.Contracts.Stats.NodeStats.empty.AllOkCount, NBomber.Contracts.Stats.NodeStats.empty.AllFailCount, NBomber.Contracts.Stats.NodeStats.empty.AllBytes, NBomber.Contracts.Stats.NodeStats.empty.Duration), Array.Empty<TimeLineHistoryRecord>(), Array.Empty<NBomber.Contracts.Stats.MetricStats>(), Array.Empty<HintResult>(), nbConfig, FSharpList<ClusterNode>.Empty);
+        => new NodeSessionResult(new NBomber.Contracts.Stats.NodeStats(NBomber.Contracts.Stats.NodeStats.empty.ScenarioStats, NBomber.Contracts.Stats.NodeStats.empty.Metrics, NBomber.Contracts.Stats.NodeStats.empty.Thresholds, nodeInfo, testInfo, NBomber.Contracts.Stats.NodeStats.empty.AllRequestCount, NBomber.Contracts.Stats.NodeStats.empty.AllOkCount, NBomber.Contracts.Stats.NodeStats.empty.AllFailCount, NBomber.Contracts.Stats.NodeStats.empty.AllBytes, NBomber.Contracts.Stats.NodeStats.empty.Duration, NBomber.Contracts.Stats.NodeStats.empty.PluginStats, NBomber.Contracts.Stats.NodeStats.empty.ReportFiles), Array.Empty<TimeLineHistoryRecord>(), Array.Empty<NBomber.Contracts.Metrics.MetricStats>(), Array.Empty<HintResult>(), nbConfig, FSharpList<ClusterNode>.Empty);
 
         /// <summary>
         /// Marks this as a curried F# function taking three single arguments, so F# callers can
         /// apply it partially.
         /// </summary>
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
-        public static NodeSessionResult create(NodeStatsResult statsResult, FSharpList<ClusterNode> nodes, NBomber.Configuration.NBomberConfig nbConfig)
+        public static NodeSessionResult create(NodeStatsData statsResult, FSharpList<ClusterNode> nodes, NBomber.Configuration.NBomberConfig nbConfig)
         => new NodeSessionResult(statsResult.aga, statsResult.agb, statsResult.agc, statsResult.agd, nbConfig, nodes);
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace NBomber.Contracts.Internal
                 {
                     if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<TimeLineHistoryRecord[]>(this.timeLineHistory, obj.timeLineHistory))
                     {
-                        if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<NBomber.Contracts.Stats.MetricStats[]>(this.metrics, obj.metrics))
+                        if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<NBomber.Contracts.Metrics.MetricStats[]>(this.metrics, obj.metrics))
                         {
                             if (LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<HintResult[]>(this.hints, obj.hints))
                             {

@@ -4,7 +4,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using NBomber.Configuration;
 using NBomber.Contracts;
-using NBomber.Contracts.Cluster;
+using static NBomber.Contracts.Cluster;
 using NBomber.Contracts.Stats;
 using NBomber.Extensions.Internal;
 using System.Linq;
@@ -36,7 +36,7 @@ namespace NBomber.Domain.Cluster
                         Microsoft.FSharp.Collections.ListModule.Filter(
                             FuncConvert.FromFunc((AgentGroupSettings agentSetting) =>
                                 NBomber.Extensions.Internal.String.contains(agentSetting.agentGroup, availableAgentsGroups)),
-                            agentArgs.agentGroups))));
+                            agentArgs.agentsGroupSettings))));
                 // Repeated names are removed so that a scenario named by several groups or by the
                 // coordinator is checked and reported once.
                 var uniqueTargets = Microsoft.FSharp.Collections.SeqModule.ToList(
@@ -89,7 +89,8 @@ namespace NBomber.Domain.Cluster
                                     sendStatsInterval: x.sendStatsInterval,
                                     customSettings: x.customSettings,
                                     sinks: x.sinks,
-                                    scenarioClean: x.scenarioClean)
+                                    scenarioClean: x.scenarioClean,
+                                    run: x.run)
                                 : x),
                         Microsoft.FSharp.Collections.ListModule.Map(
                             FuncConvert.FromFunc((DomainTypes.Scenario x) => new DomainTypes.Scenario(
@@ -108,7 +109,8 @@ namespace NBomber.Domain.Cluster
                                 sendStatsInterval: x.sendStatsInterval,
                                 customSettings: x.customSettings,
                                 sinks: x.sinks,
-                                scenarioClean: x.scenarioClean)),
+                                scenarioClean: x.scenarioClean,
+                                    run: x.run)),
                             registeredScenarios));
 
             /// <summary>
@@ -134,7 +136,7 @@ namespace NBomber.Domain.Cluster
                                         ag.scenarios)),
                                 Microsoft.FSharp.Collections.ListModule.TryFind(
                                     FuncConvert.FromFunc((AgentGroupSettings ag) => string.Equals(ag.agentGroup, agent.agentGroup)),
-                                    agentArgs.agentGroups)))),
+                                    agentArgs.agentsGroupSettings)))),
                     agents);
             }
             
@@ -151,7 +153,7 @@ namespace NBomber.Domain.Cluster
                 if (result.IsError)
                     return FSharpResult<FSharpList<DomainTypes.Scenario>, Errors.IFault>.NewError(result.ErrorValue);
 
-                var scenarios = ScenarioModule.applySettings(agentArgs.agentSessionArgs.clusterSettings
+                var scenarios = ScenarioModule.applySettings(agentArgs.sessionArgs.clusterSettings
                     .defaultSettings.Value.disabledSinks.Value, result.ResultValue);
                 // Enabled flags are set last, after the sink settings have been applied.
                 return FSharpResult<FSharpList<DomainTypes.Scenario>, Errors.IFault>.NewOk(
@@ -172,7 +174,7 @@ namespace NBomber.Domain.Cluster
                                 FSharpList<string> scenarios = x.scenarios;
                                 return NBomber.Extensions.Internal.String.contains(scnName, scenarios);
                             }),
-                        agentArgs.agentGroups));
+                        agentArgs.agentsGroupSettings));
 
             /// <summary>
             /// Scales each load profile by the number of nodes that run the scenario, so the whole
@@ -272,7 +274,8 @@ namespace NBomber.Domain.Cluster
                             sendStatsInterval: scn.sendStatsInterval,
                             customSettings: scn.customSettings,
                             sinks: scn.sinks,
-                            scenarioClean: scn.scenarioClean
+                            scenarioClean: scn.scenarioClean,
+                            run: scn.run
                         );
                     }),
                     scenarios);
@@ -310,7 +313,7 @@ namespace NBomber.Domain.Cluster
                 FSharpList<DomainTypes.Scenario> clusterTargetScenarios)
             {
                 var partitions = Microsoft.FSharp.Collections.SeqModule.Map(
-                    FuncConvert.FromFunc((AgentNodeInfo agent) => Tuple.Create(agent.nodeId, new Dictionary<string, int>())),
+                    FuncConvert.FromFunc((AgentNodeInfo agent) => Tuple.Create(agent.agentId, new Dictionary<string, int>())),
                     agents);
 
                 // The coordinator is always given a publisher entry, whether or not it has target
@@ -355,7 +358,7 @@ namespace NBomber.Domain.Cluster
                                 var index = availableTargetScenarios[scn.scenarioName] + 1;
                                 availableTargetScenarios[scn.scenarioName] = index;
 
-                                allPartitions[agent.nodeId][scn.scenarioName] = index;
+                                allPartitions[agent.agentId][scn.scenarioName] = index;
                             }
                         }
                     }

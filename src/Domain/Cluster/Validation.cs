@@ -5,7 +5,7 @@ using Microsoft.FSharp.Core;
 using NBomber.Contracts.Internal;
 using Microsoft.FSharp.Collections;
 using NBomber.Configuration;
-using static NBomber.Domain.Errors;
+using static NBomber.Errors;
 
 namespace NBomber.Domain.Cluster
 {

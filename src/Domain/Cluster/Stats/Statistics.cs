@@ -13,7 +13,7 @@ namespace NBomber.Domain.Cluster.Stats
         /// Accessors and merge entry points over ScenarioStats, in the delegate-friendly shape used
         /// when grouping and folding stats reported by several nodes.
         /// </summary>
-        internal static class ScenarioStats
+        internal static partial class ScenarioStats
         {
             internal static Contracts.Stats.MeasurementStats ok(Contracts.Stats.ScenarioStats x) =>
                 x.Ok;
