@@ -140,6 +140,7 @@ namespace NBomber
             internal bool IsParseCheckExpressionError => Tag == 3;
             internal bool IsNotCompatibleThresholdError => Tag == 4;
             internal bool IsParseSettingError => Tag == 5;
+            internal bool IsThresholdTypeError => Tag == 6;
             public abstract string Message { get; }
             public override string ToString() => Message;
 

@@ -809,6 +809,7 @@ internal static partial class ThresholdParser
     /// </summary>
     [System.Serializable]
     [System.Diagnostics.DebuggerDisplay("{__DebugDisplay(),nq}")]
+    [CompilationMapping(SourceConstructFlags.SumType)]
     internal class ThresholdType : IEquatable<ThresholdParser.ThresholdType>, System.Collections.IStructuralEquatable, System.IComparable<ThresholdParser.ThresholdType>, IComparable, System.Collections.IStructuralComparable
     {
         internal readonly int _tag;
@@ -824,7 +825,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.ThresholdType OkRequest
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 0)] get
             {
                 return ThresholdParser.ThresholdType._unique_OkRequest;
             }
@@ -840,7 +841,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.ThresholdType FailRequest
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 1)] get
             {
                 return ThresholdParser.ThresholdType._unique_FailRequest;
             }
@@ -856,7 +857,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.ThresholdType OkLatency
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 2)] get
             {
                 return ThresholdParser.ThresholdType._unique_OkLatency;
             }
@@ -872,7 +873,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.ThresholdType OkDataTransfer
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 3)] get
             {
                 return ThresholdParser.ThresholdType._unique_OkDataTransfer;
             }
@@ -886,6 +887,7 @@ internal static partial class ThresholdParser
             }
         }
 
+        [CompilationMapping(SourceConstructFlags.UnionCase, 4)]
         internal static ThresholdParser.ThresholdType NewStatusCode(string _statusCode)
         {
             return new ThresholdParser.ThresholdType.StatusCode(_statusCode);
@@ -899,6 +901,7 @@ internal static partial class ThresholdParser
             }
         }
 
+        [CompilationMapping(SourceConstructFlags.UnionCase, 5)]
         internal static ThresholdParser.ThresholdType NewMetric(string _metric)
         {
             return new ThresholdParser.ThresholdType.Metric(_metric);
@@ -1188,6 +1191,7 @@ internal static partial class ThresholdParser
                 this._statusCode = _statusCode;
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 4, 0)]
             internal string statusCode
             {
                 get
@@ -1212,6 +1216,7 @@ internal static partial class ThresholdParser
                 this._metric = _metric;
             }
 
+            [CompilationMapping(SourceConstructFlags.Field, 5, 0)]
             internal string metric
             {
                 get
@@ -1264,6 +1269,7 @@ internal static partial class ThresholdParser
     /// </summary>
     [System.Serializable]
     [System.Diagnostics.DebuggerDisplay("{__DebugDisplay(),nq}")]
+    [CompilationMapping(SourceConstructFlags.SumType)]
     internal sealed class MetricType : IEquatable<ThresholdParser.MetricType>, System.Collections.IStructuralEquatable, System.IComparable<ThresholdParser.MetricType>, IComparable, System.Collections.IStructuralComparable
     {
         internal readonly int _tag;
@@ -1285,7 +1291,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType RPS
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 0)] get
             {
                 return ThresholdParser.MetricType._unique_RPS;
             }
@@ -1301,7 +1307,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType Percent
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 1)] get
             {
                 return ThresholdParser.MetricType._unique_Percent;
             }
@@ -1317,7 +1323,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType Min
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 2)] get
             {
                 return ThresholdParser.MetricType._unique_Min;
             }
@@ -1333,7 +1339,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType Mean
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 3)] get
             {
                 return ThresholdParser.MetricType._unique_Mean;
             }
@@ -1349,7 +1355,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType Max
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 4)] get
             {
                 return ThresholdParser.MetricType._unique_Max;
             }
@@ -1365,7 +1371,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType P50
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 5)] get
             {
                 return ThresholdParser.MetricType._unique_P50;
             }
@@ -1381,7 +1387,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType P75
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 6)] get
             {
                 return ThresholdParser.MetricType._unique_P75;
             }
@@ -1397,7 +1403,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType P95
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 7)] get
             {
                 return ThresholdParser.MetricType._unique_P95;
             }
@@ -1413,7 +1419,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType P99
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 8)] get
             {
                 return ThresholdParser.MetricType._unique_P99;
             }
@@ -1429,7 +1435,7 @@ internal static partial class ThresholdParser
 
         internal static ThresholdParser.MetricType Value
         {
-            get
+            [CompilationMapping(SourceConstructFlags.UnionCase, 9)] get
             {
                 return ThresholdParser.MetricType._unique_Value;
             }
