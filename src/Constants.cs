@@ -73,5 +73,17 @@ namespace NBomber
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static int DefaultCount;
+
+        internal static readonly TimeSpan ONE_SEC = TimeSpan.FromSeconds(1.0);
+
+        internal static readonly TimeSpan THREE_SEC = TimeSpan.FromSeconds(3.0);
+
+        internal static readonly TimeSpan TEN_SEC = TimeSpan.FromSeconds(10.0);
+
+        internal static class Cluster
+        {
+            /// <summary>How long a node waits for the replies to one cluster request.</summary>
+            internal static readonly TimeSpan RESPONSE_TIMEOUT = TimeSpan.FromSeconds(3.0);
+        }
     }
 }

@@ -22,6 +22,7 @@ namespace NBomber
             internal static ClusterError NewAgentGroupNotFound(string agentGroup) => new AgentGroupNotFound(agentGroup);
             internal static ClusterError NewMinAvailableAgents(int requested, int available) => new MinAvailableAgents(requested, available);
             internal static ClusterError NewCommunicationError(Exception ex) => new CommunicationError(ex);
+            internal static ClusterError NewNotLocalAgents(string[] agentIds) => new NotLocalAgents(agentIds);
             internal bool IsAgentGroupEmpty => Tag == 0;
             internal bool IsAgentGroupNotFound => Tag == 1;
             internal bool IsMinAvailableAgents => Tag == 2;
@@ -50,6 +51,13 @@ namespace NBomber
                 public override string Message => $"The requested AgentsCount is {requested}, but {available} agents are available.";
             }
 
+            internal sealed class NotLocalAgents(string[] agentIds) : ClusterError
+            {
+                internal string[] agentIds { get; } = agentIds;
+                internal override int Tag => 4;
+                public override string Message => $"A local dev cluster runs every agent on this machine, but these run elsewhere: {string.Join(", ", agentIds)}";
+            }
+
             internal sealed class CommunicationError(Exception ex) : ClusterError
             {
                 internal Exception ex { get; } = ex;
@@ -64,6 +72,7 @@ namespace NBomber
             internal static ScenarioError NewTargetScenariosNotFound(FSharpList<string> targets, FSharpList<string> registered) => new TargetScenariosNotFound(targets, registered);
             internal static ScenarioError NewEmptyScenarioName() => new EmptyScenarioName();
             internal static ScenarioError NewDuplicateScenarioName(string scenarioName) => new DuplicateScenarioName(scenarioName);
+            internal static ScenarioError NewInitScenarioError(Exception ex) => new InitScenarioError(ex);
             internal bool IsTargetScenariosNotFound => Tag == 0;
             public abstract string Message { get; }
             public override string ToString() => Message;
@@ -81,6 +90,13 @@ namespace NBomber
             {
                 internal override int Tag => 1;
                 public override string Message => "A scenario name can't be empty.";
+            }
+
+            internal sealed class InitScenarioError(Exception ex) : ScenarioError
+            {
+                internal Exception ex { get; } = ex;
+                internal override int Tag => 3;
+                public override string Message => $"A scenario's init failed: {ex.Message}";
             }
 
             internal sealed class DuplicateScenarioName(string scenarioName) : ScenarioError

@@ -33,6 +33,7 @@ namespace LoadCluster.Tests
         internal static SessionArgs sessionArgs(ClusterSettings settings) =>
             new(new TestInfo("s1", "suite", "test", "c1", DateTime.UtcNow), settings,
                 new RunSettings(FSharpOption<LoadTimeLoggerOptions>.Some(new LoadTimeLoggerOptions(FSharpOption<string>.Some("log.txt")))),
-                list("a", "b"), MapModule.Empty<string, ScenarioPartition>(), TimeSpan.FromSeconds(5), "reports", list(ReportFormat.Txt));
+                list("a", "b"), MapModule.Empty<string, ScenarioPartition>(), TimeSpan.FromSeconds(5), "reports", list(ReportFormat.Txt),
+                MapModule.Empty<string, FSharpList<ThresholdSetting>>());
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using NBomber.Configuration;
@@ -106,6 +107,8 @@ namespace NBomber.Contracts
         ScenarioInfo ScenarioInfo { get; }
         /// <summary>Stops the whole test (on a cluster: every node) with the reason given.</summary>
         void StopCurrentTest(string reason);
+        /// <summary>From now on in this iteration, a failed step ends the iteration.</summary>
+        void RestartIterationOnFail();
     }
 
     internal interface IResponse
@@ -167,11 +170,12 @@ namespace NBomber.Contracts
 
     /// <summary>What one node's session runs with: the test info, the cluster settings, the
     /// logger options, the names of all the session's target scenarios, this node's partitions of
-    /// them, the reporting interval and the report folder and formats.</summary>
+    /// them, the reporting interval, the report folder and formats, and the config's thresholds per
+    /// scenario name.</summary>
     [Serializable, CompilationMapping(SourceConstructFlags.RecordType)]
     internal sealed class SessionArgs(TestInfo testInfo, ClusterSettings clusterSettings, RunSettings runSettings,
         FSharpList<string> allScenarios, FSharpMap<string, ScenarioPartition> scenarioPartitions, TimeSpan reportingInterval,
-        string reportFolder, FSharpList<ReportFormat> reportFormats) : Record
+        string reportFolder, FSharpList<ReportFormat> reportFormats, FSharpMap<string, FSharpList<ThresholdSetting>> thresholds) : Record
     {
         internal readonly ClusterSettings clusterSettings = clusterSettings;
         internal readonly RunSettings runSettings = runSettings;
@@ -184,5 +188,37 @@ namespace NBomber.Contracts
         [CompilationMapping(SourceConstructFlags.Field, 5)] public TimeSpan ReportingInterval { get; } = reportingInterval;
         [CompilationMapping(SourceConstructFlags.Field, 6)] public string ReportFolder { get; } = reportFolder;
         [CompilationMapping(SourceConstructFlags.Field, 7)] public FSharpList<ReportFormat> ReportFormats { get; } = reportFormats;
+        [CompilationMapping(SourceConstructFlags.Field, 8)] public FSharpMap<string, FSharpList<ThresholdSetting>> Thresholds { get; } = thresholds;
+
+        /// <summary>The same session args with this node's partitions.</summary>
+        internal SessionArgs(SessionArgs args, FSharpMap<string, ScenarioPartition> scenarioPartitions)
+            : this(args.TestInfo, args.clusterSettings, args.runSettings, args.allScenarios, scenarioPartitions, args.ReportingInterval,
+                args.ReportFolder, args.ReportFormats, args.Thresholds) { }
+    }
+
+    /// <summary>Takes the realtime stats of every reporting tick.</summary>
+    internal interface IReportingSink
+    {
+        Task SaveRealtimeStats(ScenarioStats[] stats, Metrics.MetricStats metrics);
+    }
+
+    /// <summary>What user code hands to the runner: the registered scenarios, the test's names,
+    /// the report settings and sinks, the config, and the optional logger config and report
+    /// finalizer.</summary>
+    internal sealed class NBomberContext(FSharpList<ScenarioProps> scenarios, string testSuite, string testName, string clusterId,
+        FSharpOption<string> reportFolder, FSharpList<ReportFormat> reportFormats, FSharpList<IReportingSink> reportingSinks,
+        FSharpOption<NBomberConfig> config, FSharpOption<FSharpFunc<Unit, Serilog.LoggerConfiguration>> loggerConfig,
+        FSharpOption<FSharpFunc<ReportData, ReportData>> reportFinalizer)
+    {
+        internal FSharpList<ScenarioProps> Scenarios { get; } = scenarios;
+        internal string TestSuite { get; } = testSuite;
+        internal string TestName { get; } = testName;
+        internal string ClusterId { get; } = clusterId;
+        internal FSharpOption<string> ReportFolder { get; } = reportFolder;
+        internal FSharpList<ReportFormat> ReportFormats { get; } = reportFormats;
+        internal FSharpList<IReportingSink> ReportingSinks { get; } = reportingSinks;
+        internal FSharpOption<NBomberConfig> Config { get; } = config;
+        internal FSharpOption<FSharpFunc<Unit, Serilog.LoggerConfiguration>> LoggerConfig { get; } = loggerConfig;
+        internal FSharpOption<FSharpFunc<ReportData, ReportData>> ReportFinalizer { get; } = reportFinalizer;
     }
 }

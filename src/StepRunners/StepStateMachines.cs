@@ -7,7 +7,8 @@ using Microsoft.FSharp.Core;
 using NBomber.Contracts;
 using NBomber.Domain;
 using NBomber.Domain.Stats;
-using NBomber.Errors;
+using static NBomber.Errors;
+using NBomber.Contracts.Internal;
 using NBomber.FSharp;
 
 namespace StepRunners

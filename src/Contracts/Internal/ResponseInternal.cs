@@ -3,7 +3,7 @@ using Microsoft.FSharp.Core;
 namespace NBomber.Contracts.Internal
 {
     [CompilationMapping(SourceConstructFlags.Module)]
-    internal static class ResponseInternal
+    internal static partial class ResponseInternal
     {
         [CompilationMapping(SourceConstructFlags.Value)]
         internal static NBomber.Contracts.Response<object> okEmpty

@@ -32,24 +32,24 @@ namespace NBomber.DomainServices.Reports
             [CompilationMapping(SourceConstructFlags.Field, 4)] public string MdReport { get; } = mdReport;
         }
 
-        /// <summary>One table of the report: a title, the column names and the rows as text.</summary>
-        private sealed class Section(string title, string[] headers, string[][] rows)
+        /// <summary>One table of the report: a title, a note under it (may be empty), the column
+        /// names and the rows as text.</summary>
+        private sealed class Section(string title, string note, string[] headers, string[][] rows)
         {
             internal string Title { get; } = title;
+            internal string Note { get; } = note;
             internal string[] Headers { get; } = headers;
             internal string[][] Rows { get; } = rows;
         }
 
         private const string ReportTitle = "Load test report";
-        private const string ScenarioRowName = "global information";
+        private const string ScenarioRowName = "(scenario)";
 
-        /// <summary>Latency is of the ok requests; data is all bytes, ok and fail.</summary>
-        private static readonly string[] StepHeaders =
-            { "step", "ok", "fail", "ok RPS", "min ms", "mean ms", "max ms", "p50 ms", "p75 ms", "p95 ms", "p99 ms", "data bytes" };
+        private static readonly string[] StepHeaders = { "step", "ok", "fail", "RPS", "min", "mean", "max", "p50", "p75", "p95", "p99", "bytes" };
 
-        private static string num(double value) => value.ToString("0.00", CultureInfo.InvariantCulture);
+        private static string num(double value) => value.ToString("0.##", CultureInfo.InvariantCulture);
         private static string str(long value) => value.ToString(CultureInfo.InvariantCulture);
-        private static string time(TimeSpan value) => value.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+        private static string time(TimeSpan value) => $"{(int)value.TotalHours:00}:{value.ToString(@"mm\:ss", CultureInfo.InvariantCulture)}";
 
         private static string[] stepRow(string name, MeasurementStats ok, MeasurementStats fail) =>
             new[]
@@ -65,9 +65,10 @@ namespace NBomber.DomainServices.Reports
             new[] { stepRow(ScenarioRowName, scn.Ok, scn.Fail) }
                 .Concat(scn.StepStats.Select(x => stepRow(x.StepName, x.Ok, x.Fail))).ToArray();
 
-        private static string scenarioTitle(ScenarioStats scn) =>
-            $"scenario: {scn.ScenarioName}, duration: {time(scn.Duration)}, requests: {scn.RequestCount}, ok: {scn.OkCount}, " +
-            $"fail: {scn.FailCount}, all bytes: {scn.AllBytes}, load simulation: {scn.LoadSimulationStats.SimulationName} {scn.LoadSimulationStats.Value}";
+        private static string scenarioNote(ScenarioStats scn) =>
+            $"duration {time(scn.Duration)}, requests {scn.RequestCount} (ok {scn.OkCount}, fail {scn.FailCount}), bytes {scn.AllBytes}, " +
+            $"load simulation {scn.LoadSimulationStats.SimulationName} {scn.LoadSimulationStats.Value}; " +
+            "RPS and latency (ms) of the ok requests, bytes of all";
 
         /// <summary>The final stats of the target scenarios, in the order of the targets.</summary>
         private static ScenarioStats[] targetStats(NodeStats stats, FSharpList<DomainTypes.Scenario> targetScenarios) =>
@@ -75,7 +76,7 @@ namespace NBomber.DomainServices.Reports
 
         private static Section[] sections(NodeStats stats, ScenarioStats[] scenarios)
         {
-            var testInfo = new Section("test info", new[] { "property", "value" }, new[]
+            var testInfo = new Section("test info", "", new[] { "property", "value" }, new[]
             {
                 new[] { "test suite", stats.TestInfo.TestSuite },
                 new[] { "test name", stats.TestInfo.TestName },
@@ -88,22 +89,21 @@ namespace NBomber.DomainServices.Reports
                 new[] { "all bytes", str(stats.AllBytes) }
             });
 
-            var scnSections = scenarios.Select(x => new Section(scenarioTitle(x), StepHeaders, scenarioRows(x)));
+            var scnSections = scenarios.Select(x => new Section($"scenario {x.ScenarioName}", scenarioNote(x), StepHeaders, scenarioRows(x)));
 
             var codes = scenarios.SelectMany(s => s.Ok.StatusCodes.Concat(s.Fail.StatusCodes).Select(c => new[]
                 { s.ScenarioName, c.StatusCode, c.IsError ? "yes" : "no", str(c.Count), $"{c.Percent}%", c.Message })).ToArray();
             var statusCodes = codes.Length > 0
-                ? new[] { new Section("status codes", new[] { "scenario", "status code", "is error", "count", "percent", "message" }, codes) }
+                ? new[] { new Section("status codes", "", new[] { "scenario", "status code", "is error", "count", "percent", "message" }, codes) }
                 : Array.Empty<Section>();
 
-            var names = scenarios.Select(x => x.ScenarioName).ToArray();
-            var results = stats.Thresholds.Where(x => names.Contains(x.ScenarioName)).Select(x => new[]
+            var results = stats.Thresholds.Select(x => new[]
             {
                 x.ScenarioName, x.StepName, x.CheckExpression, str(x.ErrorCount), x.IsFailed ? "failed" : "passed",
                 x.ExceptionMsg != null ? x.ExceptionMsg.Value : ""
             }).ToArray();
             var thresholds = results.Length > 0
-                ? new[] { new Section("thresholds", new[] { "scenario", "step", "check", "errors", "status", "exception" }, results) }
+                ? new[] { new Section("thresholds", "", new[] { "scenario", "step", "check", "errors", "status", "exception" }, results) }
                 : Array.Empty<Section>();
 
             return new[] { testInfo }.Concat(scnSections).Concat(statusCodes).Concat(thresholds).ToArray();
@@ -112,6 +112,8 @@ namespace NBomber.DomainServices.Reports
         private static IRenderable consoleTable(Section section)
         {
             var table = new Table { Title = new TableTitle(Markup.Escape(section.Title)) };
+            if (section.Note != "")
+                table.Caption = new TableTitle(Markup.Escape(section.Note));
             foreach (var header in section.Headers)
                 table.AddColumn(new TableColumn(new Text(header)));
             foreach (var row in section.Rows)
@@ -130,7 +132,10 @@ namespace NBomber.DomainServices.Reports
                 var all = new[] { section.Headers }.Concat(section.Rows).ToArray();
                 var widths = section.Headers.Select((_, i) => all.Max(r => (r[i] ?? "").Length)).ToArray();
                 string line(string[] cells) => string.Join("  ", cells.Select((c, i) => (c ?? "").PadRight(widths[i]))).TrimEnd();
-                sb.AppendLine(section.Title).AppendLine(line(section.Headers)).AppendLine(line(widths.Select(w => new string('-', w)).ToArray()));
+                sb.AppendLine(section.Title);
+                if (section.Note != "")
+                    sb.AppendLine(section.Note);
+                sb.AppendLine(line(section.Headers)).AppendLine(line(widths.Select(w => new string('-', w)).ToArray()));
                 foreach (var row in section.Rows)
                     sb.AppendLine(line(row));
                 sb.AppendLine();
@@ -140,12 +145,14 @@ namespace NBomber.DomainServices.Reports
 
         private static string mdReport(Section[] sections)
         {
-            static string line(string[] cells) => "| " + string.Join(" | ", cells.Select(c => (c ?? "").Replace("|", "\\|"))) + " |";
+            static string line(string[] cells) => "| " + string.Join(" | ", cells.Select(c => (c ?? "").Replace("|", "\\|").Replace("<", "&lt;"))) + " |";
             var sb = new StringBuilder().AppendLine($"# {ReportTitle}").AppendLine();
             foreach (var section in sections)
             {
-                sb.AppendLine($"## {section.Title}").AppendLine()
-                  .AppendLine(line(section.Headers)).AppendLine(line(section.Headers.Select(_ => "---").ToArray()));
+                sb.AppendLine($"## {section.Title}").AppendLine();
+                if (section.Note != "")
+                    sb.AppendLine(section.Note).AppendLine();
+                sb                  .AppendLine(line(section.Headers)).AppendLine(line(section.Headers.Select(_ => "---").ToArray()));
                 foreach (var row in section.Rows)
                     sb.AppendLine(line(row));
                 sb.AppendLine();
@@ -171,7 +178,10 @@ namespace NBomber.DomainServices.Reports
                 .Append($"</head>\n<body>\n<h1>{ReportTitle}</h1>\n");
             foreach (var section in sections)
             {
-                sb.Append($"<h2>{enc(section.Title)}</h2>\n<table>\n<tr>")
+                sb.Append($"<h2>{enc(section.Title)}</h2>\n");
+                if (section.Note != "")
+                    sb.Append($"<p>{enc(section.Note)}</p>\n");
+                sb.Append("<table>\n<tr>")
                   .Append(string.Concat(section.Headers.Select(h => $"<th>{enc(h)}</th>"))).Append("</tr>\n");
                 foreach (var row in section.Rows)
                     sb.Append("<tr>").Append(string.Concat(row.Select(c => $"<td>{enc(c)}</td>"))).Append("</tr>\n");

@@ -6,6 +6,7 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using NBomber;
 using NBomber.Contracts;
+using NBomber.Contracts.Internal;
 using NBomber.Contracts.Stats;
 using Serilog;
 using Errors = NBomber.Errors;
@@ -86,8 +87,8 @@ internal static partial class Env
             NBomberContext.getTestName(context), NBomberContext.getClusterId(context), DateTime.UtcNow);
 
         var version = typeof(NBomber.Contracts.NBomberContext).Assembly.GetName().Version;
-        var nodeInfo = Infra.NodeInfo.init(NodeType.SingleNode, version);
-        var appType = Infra.NodeInfo.getApplicationType();
+        var nodeInfo = Infra.NodeInfoModule.init(NodeType.SingleNode, version);
+        var appType = Infra.NodeInfoModule.getApplicationType();
         var logger = createLogger(sessionArgs, nodeInfo, context);
         var dep = Infra.Dependency.create(appType, logger, context);
 

@@ -2,6 +2,8 @@ using System;
 using Microsoft.FSharp.Core;
 using NATS.Client;
 using NBomber.Infra;
+using System.Threading.Tasks;
+using static NBomber.Contracts.Cluster;
 
 namespace NBomber.DomainServices.Cluster.Agent
 {
@@ -29,6 +31,10 @@ namespace NBomber.DomainServices.Cluster.Agent
             string AgentId { get; }
             void Init();
             void ResetSession(IGlobalDependency dep, string sessionId);
+            IObservable<Message<AgentCommand>> AgentCommandStream { get; }
+            IObservable<Message<ClusterCommand>> ClusterCommandStream { get; }
+            Task<FSharpResult<Unit, Errors.IFault>> PublishClusterCommand(ClusterCommand command);
+            Task<FSharpResult<Unit, Errors.IFault>> PublishCommandResult<T>(MessageHeaders headers, T payload);
         }
 
         [Serializable]
@@ -66,6 +72,7 @@ namespace NBomber.DomainServices.Cluster.Agent
                 IAsyncSubscription subscription = natsClient.SubscribeAsync(this.settings.ClusterTopic, new EventHandler<MsgHandlerEventArgs>(this.onClusterTopicHandler));
                 IAsyncSubscription asyncSubscription = this.natsClient.SubscribeAsync(this.settings.AgentsTopic, new EventHandler<MsgHandlerEventArgs>(this.onAgentCommandsTopicHandler));
                 IAsyncSubscription asyncSubscription2 = this.natsClient.SubscribeAsync(this.settings.StatsTopic, new EventHandler<MsgHandlerEventArgs>(this.onAgentStatsTopicHandler));
+                _subscriptions.AddRange(new[] { subscription, asyncSubscription, asyncSubscription2 });
             }
         }
 

@@ -9,11 +9,11 @@ using System.Threading.Tasks;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using NATS.Client;
-using NBomber.Contracts.Cluster;
+using static NBomber.Contracts.Cluster;
 using NBomber.Contracts.Stats;
 using NBomber.Extensions.Internal;
 using NBomber.Infra;
-using NBomber.Infra.Operation;
+using static NBomber.Infra.Operation;
 
 namespace NBomber.DomainServices.Cluster.Coordinator
 {
@@ -96,6 +96,14 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     LogExt.LogInfoMsg(_dep, $"topic: {args.Message.Subject}");
                     LogExt.LogInfoMsg(_dep, $"payload: {MsgPack.deserializeToJson(args.Message.Data)}");
                 });
+                _subscriptions.AddRange(new[] { sub, sub2 });
+            }
+
+            private readonly List<IAsyncSubscription> _subscriptions = new();
+
+            public void Dispose()
+            {
+                foreach (var subscription in _subscriptions) subscription.Unsubscribe();
             }
 
             public IConnection Connection => natsClient;
@@ -144,24 +152,9 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     {
                         try
                         {
-                            string topic;
-                            switch (command.Type)
-                            {
-                                case AgentCommandType.Publish:
-                                case AgentCommandType.Pause:
-                                case AgentCommandType.Resume:
-                                    topic = settings.AgentsTopic;
-                                    break;
-                                default:
-                                    // Command types other than Publish, Pause and Resume throw
-                                    // here. The catch below logs the exception and returns it as a
-                                    // CommunicationError fault.
-                                    throw new Exception($"Unknown command {command}");
-                            }
-
-                            // Reply returns an already completed task, so .Result does not block
-                            // here.
-                            var result = Reply(topic, command).Result;
+                            // Every command goes to all agents, under this session's headers. Reply
+                            // returns an already completed task, so .Result does not block here.
+                            var result = Reply(settings.AgentsTopic, new Message<AgentCommand>(MessageHeadersModule.gen(_sessionId, settings.ClientId), command)).Result;
                             return Task.FromResult(result);
                         }
                         catch (Exception ex)
@@ -183,24 +176,26 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                         try
                         {
                             var resQueue = new ConcurrentQueue<Msg>();
+                            var headers = MessageHeadersModule.genWithRespTopic(_sessionId, settings.ClientId);
 
                             // Disposing the subscription when the block exits stops queueing, so
                             // replies arriving after the window are not counted.
-                            using (var sub = natsClient.SubscribeAsync(settings.StatsTopic, (sender, args) =>
+                            using (var sub = natsClient.SubscribeAsync(headers.ResponseTopic.Value, (sender, args) =>
                                 resQueue.Enqueue(args.Message)))
                             {
-                                var agents = new List<AgentNodeInfo>();
+                                natsClient.Publish(settings.AgentsTopic, MsgPack.serialize(new Message<AgentCommand>(headers, AgentCommand.GetNodeInfo)));
+                                var agents = new List<Message<AgentNodeInfo>>();
                                 var stopwatch = Stopwatch.StartNew();
 
                                 // Keeps listening for the whole timeout instead of stopping at the
                                 // first reply, because the number of agents is not known in
-                                // advance. Every message on the stats topic in that window is
+                                // advance. Every reply to this request in that window is
                                 // collected.
                                 while (stopwatch.Elapsed < timeout)
                                 {
                                     if (resQueue.TryDequeue(out var queueItem))
                                     {
-                                        var response = MsgPack.deserialize<AgentNodeInfo>(queueItem.Data);
+                                        var response = MsgPack.deserialize<Message<AgentNodeInfo>>(queueItem.Data);
                                         agents.Add(response);
                                     }
                                     else
@@ -215,9 +210,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                                 // first reply. Agents whose current operation is not None are
                                 // dropped. If nobody replied, an empty list is returned as Ok, not
                                 // as an error.
-                                var available = agents
-                                    .GroupBy(x => x.AgentId)
-                                    .Select(g => g.First())
+                                var available = Message.filterAllAgentsInfo(agents)
                                     .Where(x => x.NodeInfo.CurrentOperation == OperationType.None);
 
                                 return FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>.NewOk(ListModule.OfSeq(available));
@@ -238,31 +231,29 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 var result = FSharpResult<Unit, Errors.IFault>.NewOk(null);
                 var counter = 0;
 
-                using (var sub = natsClient.SubscribeAsync(settings.AgentsTopic, (_, args) =>
-                {
-                    var res = MsgPack.deserialize<AgentCommandResponse>(args.Message.Data);
+                var headers = MessageHeadersModule.genWithRespTopic(_sessionId, settings.ClientId);
+                var ready = new ConcurrentDictionary<string, bool>();
 
-                    if (res.IsSuccess && res.Response.Equals(AgentResponse.ReadyForTest)
-                        && agents.Any(x => x.NodeInfo.CurrentOperation == OperationType.None))
+                using (var sub = natsClient.SubscribeAsync(headers.ResponseTopic.Value, (_, args) =>
+                {
+                    var res = MsgPack.deserialize<Message<AgentNodeInfo>>(args.Message.Data).Payload;
+
+                    // An agent counts once it reports it is idle again.
+                    if (agents.Any(x => x.AgentId == res.AgentId) && res.NodeInfo.CurrentOperation == OperationType.None
+                        && ready.TryAdd(res.AgentId, true))
                     {
                         Interlocked.Increment(ref counter);
                     }
-                    else if (res.IsError)
-                    {
-                        // An error reply's fault becomes the result and stops the wait. Successful
-                        // replies other than ReadyForTest are neither counted nor treated as
-                        // errors.
-                        result = FSharpResult<Unit, Errors.IFault>.NewError(res.Fault);
-                        earlyStop = true;
-                    }
                 }))
                 {
-                    // Ends when the count of ReadyForTest replies equals the number of agents, or
-                    // as soon as an error reply arrives, polling every 20 ms. The counter is read
-                    // with Volatile because the subscription handler increments it on another
-                    // thread.
-                    while (!earlyStop && Volatile.Read(ref counter) != agents.Length)
+                    // Ends when every given agent has reported idle, polling every 20 ms. The
+                    // counter is read with Volatile because the subscription handler increments it
+                    // on another thread.
+                    for (var i = 0; !earlyStop && Volatile.Read(ref counter) != agents.Length; i++)
                     {
+                        // The agents are asked again every second until all of them are idle.
+                        if (i % 50 == 0)
+                            natsClient.Publish(settings.AgentsTopic, MsgPack.serialize(new Message<AgentCommand>(headers, AgentCommand.GetNodeInfo)));
                         await Task.Delay(20);
                     }
                 }
@@ -274,7 +265,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             public Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout, TimeSpan retryDelay, TimeSpan responseWait)
             {
                 // Each attempt calls WaitOnAgentsInit afresh, which subscribes again and counts
-                // ReadyForTest replies from zero.
+                // idle agents from zero.
                 return Retry.retryDuring(
                     timeout,
                     retryDelay,
@@ -293,6 +284,16 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 return ((ICordClient)this).WaitOnAllAgentsReady(agents, timeout, Constants.ONE_SEC, Constants.Cluster.RESPONSE_TIMEOUT);
             }
 
+            /// <summary>Sends a command to one agent's own topic and waits for its reply on the
+            /// response topic the headers name; no reply in time throws.</summary>
+            private Task<Msg> request(AgentNodeInfo agent, AgentCommand command, TimeSpan timeout) => Task.Run(() =>
+            {
+                var headers = MessageHeadersModule.genWithRespTopic(_sessionId, settings.ClientId);
+                using var sub = natsClient.SubscribeSync(headers.ResponseTopic.Value);
+                natsClient.Publish($"clusters/{agent.AgentId}/stats", MsgPack.serialize(new Message<AgentCommand>(headers, command)));
+                return sub.NextMessage((int)timeout.TotalMilliseconds);
+            });
+
             public Task<FSharpResult<AgentRealtimeStats, Errors.IFault>> GetRealtimeStats(AgentNodeInfo agent, TimeSpan duration, TimeSpan timeout)
             {
                 return Retry.retryDuring(
@@ -302,15 +303,12 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     {
                         try
                         {
-                            var req = AgentPayload.request(
-                                AgentPayloadRequest.NewRealtimeStats((uint)duration.TotalSeconds),
-                                agent.SessionId);
 
                             // The same timeout bounds each request's wait for a reply and the
                             // retry window, converted to whole milliseconds: 1.5 s becomes 1500. A
                             // request with no reply throws and ends up as CommunicationError.
-                            var msg = await natsClient.RequestAsync(settings.AgentsTopic, MsgPack.serialize(req), (int)timeout.TotalMilliseconds);
-                            var res = MsgPack.deserialize<AgentRealtimeStats>(msg.Data);
+                            var msg = await request(agent, AgentCommand.NewGetRealtimeStats(duration), timeout);
+                            var res = MsgPack.deserialize<Message<AgentRealtimeStats>>(msg.Data).Payload;
 
                             return FSharpResult<AgentRealtimeStats, Errors.IFault>.NewOk(res);
                         }
@@ -332,12 +330,11 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     {
                         try
                         {
-                            var req = AgentPayload.request(AgentPayloadRequest.FinalStats, agent.SessionId);
 
                             // As in GetRealtimeStats, one timeout serves both the per-request wait
                             // and the retry window.
-                            var msg = await natsClient.RequestAsync(settings.AgentsTopic, MsgPack.serialize(req), (int)timeout.TotalMilliseconds);
-                            var res = MsgPack.deserialize<NodeStats>(msg.Data);
+                            var msg = await request(agent, AgentCommand.GetFinalStats, timeout);
+                            var res = MsgPack.deserialize<Message<NodeStats>>(msg.Data).Payload;
 
                             return FSharpResult<NodeStats, Errors.IFault>.NewOk(res);
                         }

@@ -6,7 +6,8 @@ using Microsoft.FSharp.Core;
 using Serilog;
 using NBomber.Contracts;
 using NBomber.Contracts.Stats;
-using NBomber.Contracts.Cluster;
+using static NBomber.Contracts.Cluster;
+using NBomber.Contracts.Internal;
 using NBomber.Infra;
 
 namespace NBomber.DomainServices.Cluster.Coordinator
@@ -16,7 +17,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
     using ScenarioModule = NBomber.Domain.ScenarioModule;
     using ScenarioCoordinator = NBomber.Domain.Cluster.Scenario.Coordinator;
     using ClusterStatistics = NBomber.Domain.Cluster.Stats.Statistics;
-    using StatsActor = NBomber.Domain.Stats.ScenarioStatsActor.ScenarioStatsActor;
+    using StatsActor = NBomber.Domain.Stats.ScenarioStatsActor;
     using IFault = Errors.IFault;
     using ClusterError = Errors.ClusterError;
     using ICordClient = CordClient.ICordClient;
@@ -96,7 +97,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             internal NodeInfo nodeInfo;
             internal IGlobalDependency dep;
             internal FSharpOption<TestHost> _testHost;
-            internal FSharpOption<CordReportingManager.CordReportingManager> _cordReportingManager;
+            internal FSharpOption<CordReportingManager.CoordinatorReportingManager> _cordReportingManager;
 
             internal Task<FSharpResult<CordSessionResult<FSharpList<Scenario>, NodeSessionResult>, IFault>> RunSession(CordHostSettings cordHostSettings, AgentsSessionArgs agentArgs)
             {
@@ -108,7 +109,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 // An empty agent list sends no command and succeeds at once.
                 if (agents.Length > 0)
                 {
-                    var published = await cordClient.PublishAgentCommand(AgentCommand.NewStartNewSession(cordArgs.SessionArgs.SessionId));
+                    var published = await cordClient.PublishAgentCommand(AgentCommand.NewStartNewSession(cordArgs.TestInfo.SessionId));
                     if (published.IsError)
                         return FSharpResult<Unit, IFault>.NewError(published.ErrorValue);
 
@@ -134,15 +135,15 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 var initTargetScenarios =
                     ScenarioCoordinator.createScenarioPartitions(
                         agents,
-                        agentArgs.SessionSettings,
-                        cordArgs.TestInfo.MinWorkerCount.Value,
+                        agentArgs.AgentsGroupSettings,
+                        cordArgs.ClusterSettings.CoordinatorTargetScenarios.Value,
                         cordClient.ClientId,
                         clusterTargetScenarios);
 
-                var cordInitArgs = new SessionArgs(cordArgs.SessionArgs, cordArgs.TestInfo, initTargetScenarios[cordClient.ClientId]);
+                var cordInitArgs = new SessionArgs(cordArgs, initTargetScenarios[cordClient.ClientId]);
 
                 // Agents receive the whole partition map, not only their own share.
-                var agentInitArgs = new AgentsSessionArgs(agentArgs.SessionId, agentArgs.SessionSettings, initTargetScenarios);
+                var agentInitArgs = new AgentsSessionArgs(agentArgs.SessionArgs, agentArgs.AgentsGroupSettings, initTargetScenarios);
 
                 // The agents are told to initialize before the coordinator starts its own init, so
                 // both run at the same time. If the local init fails, the method returns without
@@ -194,7 +195,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     // cluster-wide count.
                     var warmupSchedulers =
                         testHost.CreateScenarioSchedulers(clusterTargetScenarios,
-                                                          ScenarioOperation.WarmUp,
+                                                          ScenarioOperation.WarmUpScenario,
                                                           FSharpOption<FSharpFunc<string, int>>.Some(getScenarioClusterCount),
                                                           FSharpOption<FSharpFunc<ILogger, FSharpFunc<Scenario, FSharpFunc<TimeSpan, StatsActor>>>>.Some(getReportingSink));
 

@@ -13,7 +13,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
     using NBomber.Contracts;
     using NBomber.Contracts.Metrics;
     using NBomber.Contracts.Stats;
-    using NBomber.Contracts.Cluster;
+    using static NBomber.Contracts.Cluster;
     using NBomber.Domain.Metrics;
     using NBomber.Domain.Scheduler;
 
@@ -25,9 +25,9 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             MetricsActor.Actor metricsActor,
             AgentRealtimeStats stats)
         {
-            if (stats.scenarioStats != null)
+            if (stats.realtimeStats != null)
             {
-                foreach (ScenarioStats scnStats in stats.scenarioStats.Value)
+                foreach (ScenarioStats scnStats in stats.realtimeStats.Value)
                 {
                     FSharpOption<ScenarioScheduler.Scheduler> scheduler =
                         MapModule.TryFind(scnStats.ScenarioName, schedulersMap);
@@ -40,11 +40,11 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             }
 
             // Agent metrics are enqueued even when the agent sent no scenario stats.
-            metricsActor._queue.Enqueue(MetricsActor.ActorMessage.NewAddMetricsFromAgent(stats.metricsSet));
+            metricsActor._queue.Enqueue(MetricsActor.ActorMessage.NewAddMetricsFromAgent(stats.metrics));
         }
 
         [Serializable]
-        internal class AgentRawStatsJob
+        internal partial class AgentRawStatsJob
         {
             internal CordClient.ICordClient cordClient;
 
@@ -56,7 +56,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 var response = await this.cordClient.GetRealtimeStats(this.agent, duration, Constants.Cluster.RESPONSE_TIMEOUT);
                 // A successful reply without scenario stats is treated as missing; a null option
                 // is F# None.
-                if (response.IsOk && (response.ResultValue.scenarioStats != null))
+                if (response.IsOk && (response.ResultValue.realtimeStats != null))
                 {
                     return FSharpOption<AgentRealtimeStats>.Some(response.ResultValue);
                 }
