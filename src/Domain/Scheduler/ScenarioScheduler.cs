@@ -171,16 +171,23 @@ namespace NBomber.Domain.Scheduler
                 Volatile.Write(ref _simValue, value);
             }
 
-            /// <summary>Every 100 ms sets the copies to target(fraction of the span gone).</summary>
+            /// <summary>Every 100 ms sets the copies to target(fraction of the span gone by the end
+            /// of those 100 ms), so a ramp reaches its target within the span.</summary>
             private async Task runConstant(string name, Func<double, int> target, TimeSpan during)
             {
                 var start = _sw.Elapsed;
                 for (var t = TimeSpan.Zero; !IsStopped && t < during; t = _sw.Elapsed - start)
                 {
-                    var copies = target(t / during);
+                    var step = TimeSpan.FromTicks(Math.Min(TimeSpan.FromMilliseconds(100).Ticks, (during - t).Ticks));
+                    var copies = target((t + step) / during);
                     setSimulation(name, copies);
                     setCopies(copies);
-                    await delay(TimeSpan.FromTicks(Math.Min(TimeSpan.FromMilliseconds(100).Ticks, (during - t).Ticks)));
+                    await delay(step);
+                }
+                if (!IsStopped)
+                {
+                    setSimulation(name, target(1));
+                    setCopies(target(1));
                 }
             }
 

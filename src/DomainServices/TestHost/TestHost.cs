@@ -130,7 +130,8 @@ namespace NBomber.DomainServices.TestHost
         }
 
         /// <summary>Runs the load for its planned duration (or until a stop) while the reporting
-        /// manager reports; the thresholds are checked when the stats data is built.</summary>
+        /// manager reports, then the target scenarios' clean; the thresholds are checked when the
+        /// stats data is built.</summary>
         internal async Task<Unit> StartBombing(FSharpList<ScenarioScheduler.Scheduler> schedulers,
             ReportingManager.IReportingManager reportingManager, FSharpMap<string, DomainTypes.Threshold[]> thresholds)
         {
@@ -140,6 +141,11 @@ namespace NBomber.DomainServices.TestHost
             await reportingManager.Start();
             await run(schedulers);
             await reportingManager.Stop();
+            foreach (var scn in TargetScenarios.Where(x => x.scenarioClean != null))
+            {
+                try { await scn.scenarioClean.Value.Invoke(new InitContext(dep.Logger, scenarioInfo(scn))); }
+                catch (Exception ex) { dep.Logger.Warning(ex, "The clean of scenario {0} failed", scn.scenarioName); }
+            }
             setOperation(OperationType.None);
             dep.LogInfo("Bombing is finished.");
             return null;
