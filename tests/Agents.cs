@@ -45,6 +45,7 @@ namespace LoadCluster.Tests
                 new AgentHost.AgentHostSettings(agentId, "c1", nats.Url, group), Cluster.nodeInfo(NodeType.Agent),
                 FuncConvert.FromFunc((NBomber.Infra.Logger.LoggerInitSettings _) => Log.Logger()), Client);
             Host.subscribeOnCommands();
+            Connection.Flush();
         }
 
         internal string Id => Client.AgentId;

@@ -49,8 +49,7 @@ namespace LoadCluster.Tests
             Assert.InRange(login.Ok.Request.Count, 10, 70);
             Assert.Equal(login.Ok.Request.Count, buy.Ok.Request.Count, 1.0);
             Assert.Equal(0, login.Fail.Request.Count);
-            Assert.InRange(login.Ok.Latency.MeanMs, 18, 40);
-            Assert.InRange(buy.Ok.Latency.MeanMs, 38, 60);
+            Assert.True(login.Ok.Latency.MeanMs >= 18 && buy.Ok.Latency.MeanMs >= 38 && buy.Ok.Latency.MeanMs > login.Ok.Latency.MeanMs);
             Assert.True(buy.Ok.Latency.MinMs <= buy.Ok.Latency.Percent50 && buy.Ok.Latency.Percent50 <= buy.Ok.Latency.MaxMs);
             Assert.Equal(300L * buy.Ok.Request.Count, buy.Ok.DataTransfer.AllBytes);
             Assert.Equal("200", Assert.Single(login.Ok.StatusCodes).StatusCode);

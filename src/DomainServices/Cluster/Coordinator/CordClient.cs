@@ -284,14 +284,21 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 return ((ICordClient)this).WaitOnAllAgentsReady(agents, timeout, Constants.ONE_SEC, Constants.Cluster.RESPONSE_TIMEOUT);
             }
 
-            /// <summary>Sends a command to one agent's own topic and waits for its reply on the
-            /// response topic the headers name; no reply in time throws.</summary>
+            /// <summary>Sends a command to one agent's own topic, again every half second (an agent
+            /// answers final stats only once it has them), and waits for its reply on the response
+            /// topic the headers name; no reply in time throws.</summary>
             private Task<Msg> request(AgentNodeInfo agent, AgentCommand command, TimeSpan timeout) => Task.Run(() =>
             {
                 var headers = MessageHeadersModule.genWithRespTopic(_sessionId, settings.ClientId);
                 using var sub = natsClient.SubscribeSync(headers.ResponseTopic.Value);
-                natsClient.Publish($"clusters/{agent.AgentId}/stats", MsgPack.serialize(new Message<AgentCommand>(headers, command)));
-                return sub.NextMessage((int)timeout.TotalMilliseconds);
+                var deadline = DateTime.UtcNow + timeout;
+                while (true)
+                {
+                    natsClient.Publish($"clusters/{agent.AgentId}/stats", MsgPack.serialize(new Message<AgentCommand>(headers, command)));
+                    var wait = Math.Min(500, (int)(deadline - DateTime.UtcNow).TotalMilliseconds);
+                    try { return sub.NextMessage(Math.Max(1, wait)); }
+                    catch (NATSTimeoutException) when (DateTime.UtcNow < deadline) { }
+                }
             });
 
             public Task<FSharpResult<AgentRealtimeStats, Errors.IFault>> GetRealtimeStats(AgentNodeInfo agent, TimeSpan duration, TimeSpan timeout)
