@@ -20,24 +20,27 @@ namespace NBomber.Infra
         ApplicationType ApplicationType { get; }
         NodeType NodeType { get; }
         FSharpList<IReportingSink> ReportingSinks { get; }
+        /// <summary>User code's finalizer of the report data, if any.</summary>
+        FSharpOption<FSharpFunc<ReportData, ReportData>> ReportFinalizer { get; }
     }
 
     internal static class Dependency
     {
         private sealed class GlobalDependency(ILogger logger, ApplicationType applicationType, NodeType nodeType,
-            FSharpList<IReportingSink> reportingSinks) : IGlobalDependency
+            FSharpList<IReportingSink> reportingSinks, FSharpOption<FSharpFunc<ReportData, ReportData>> reportFinalizer) : IGlobalDependency
         {
             public ILogger Logger { get; set; } = logger;
             public ApplicationType ApplicationType { get; } = applicationType;
             public NodeType NodeType { get; } = nodeType;
             public FSharpList<IReportingSink> ReportingSinks { get; } = reportingSinks;
+            public FSharpOption<FSharpFunc<ReportData, ReportData>> ReportFinalizer { get; } = reportFinalizer;
         }
 
         /// <summary>The node type is the config's (a single node without one).</summary>
         internal static IGlobalDependency create(ApplicationType appType, ILogger logger, NBomberContext context) =>
             new GlobalDependency(logger, appType,
                 context.Config == null || context.Config.Value.ClusterSettings == null ? NodeType.SingleNode : context.Config.Value.ClusterSettings.NodeType,
-                context.ReportingSinks ?? FSharpList<IReportingSink>.Empty);
+                context.ReportingSinks ?? FSharpList<IReportingSink>.Empty, context.ReportFinalizer);
 
         internal static string createSessionId() => $"{DateTime.UtcNow:yyyy-MM-dd_HH.mm.ss}_session_{Guid.NewGuid().ToString("N")[..8]}";
     }

@@ -312,8 +312,8 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                         {
 
                             // The same timeout bounds each request's wait for a reply and the
-                            // retry window, converted to whole milliseconds: 1.5 s becomes 1500. A
-                            // request with no reply throws and ends up as CommunicationError.
+                            // retry window. A request with no reply throws and ends up as
+                            // CommunicationError.
                             var msg = await request(agent, AgentCommand.NewGetRealtimeStats(duration), timeout);
                             var res = MsgPack.deserialize<Message<AgentRealtimeStats>>(msg.Data).Payload;
 

@@ -145,14 +145,18 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 var statsData = await ((NBomber.DomainServices.TestHost.ReportingManager.IReportingManager)reportingManager).BuildStatsData(testHost.CurrentNodeInfo, Array.Empty<ThresholdResult>());
                 var sessionResult = testHost.BuildSessionResult(statsData, "", agents);
 
-                var reports = Report.build(dep.Logger, sessionResult, clusterTargets);
-                foreach (var renderable in reports.ConsoleReport.Value) AnsiConsole.Write(renderable);
-                var files = Report.save(cordArgs.ReportFolder, $"{cordArgs.TestInfo.TestSuite}_{cordArgs.TestInfo.TestName}", cordArgs.ReportFormats, reports);
+                // The reports and the result carry the scenario stats as user code's report
+                // finalizer leaves them, and the report files.
                 var s = sessionResult.FinalStats;
-                var finalStats = new NodeStats(s.ScenarioStats, s.Metrics, s.Thresholds, s.NodeInfo, s.TestInfo, s.AllRequestCount, s.AllOkCount,
-                    s.AllFailCount, s.AllBytes, s.Duration, s.PluginStats, files);
-                var result = new NodeSessionResult(finalStats, sessionResult.TimeLineHistory, sessionResult.Metrics, sessionResult.Hints,
-                    sessionResult.NBomberConfig, sessionResult.ClusterNodes);
+                var reportStats = dep.ReportFinalizer == null ? s.ScenarioStats : dep.ReportFinalizer.Value.Invoke(new ReportData(s.ScenarioStats)).ScenarioStats;
+                NodeSessionResult withReport(ReportFile[] files) => new(
+                    new NodeStats(reportStats, s.Metrics, s.Thresholds, s.NodeInfo, s.TestInfo, s.AllRequestCount, s.AllOkCount,
+                        s.AllFailCount, s.AllBytes, s.Duration, s.PluginStats, files),
+                    sessionResult.TimeLineHistory, sessionResult.Metrics, sessionResult.Hints, sessionResult.NBomberConfig, sessionResult.ClusterNodes);
+
+                var reports = Report.build(dep.Logger, withReport(s.ReportFiles), clusterTargets);
+                foreach (var renderable in reports.ConsoleReport.Value) AnsiConsole.Write(renderable);
+                var result = withReport(Report.save(cordArgs.ReportFolder, $"{cordArgs.TestInfo.TestSuite}_{cordArgs.TestInfo.TestName}", cordArgs.ReportFormats, reports));
 
                 var ended = await cordClient.PublishAgentCommand(AgentCommand.StopSession);
                 if (ended.IsError) return error(ended.ErrorValue);
