@@ -124,8 +124,8 @@ namespace NBomber.DomainServices.TestHost
         {
             dep.LogInfo("Starting warm up: {0}", string.Join(", ", scenarios.Select(x => x.scenarioName)));
             setOperation(OperationType.WarmUp);
-            await run(schedulers);
-            setOperation(OperationType.None);
+            try { await run(schedulers); }
+            finally { setOperation(OperationType.None); }
             return null;
         }
 
@@ -138,15 +138,22 @@ namespace NBomber.DomainServices.TestHost
             dep.LogInfo("Starting bombing...");
             reportingManager.Thresholds = thresholds;
             setOperation(OperationType.Bombing);
-            await reportingManager.Start();
-            await run(schedulers);
-            await reportingManager.Stop();
-            foreach (var scn in TargetScenarios.Where(x => x.scenarioClean != null))
+            try
             {
-                try { await scn.scenarioClean.Value.Invoke(new InitContext(dep.Logger, scenarioInfo(scn))); }
-                catch (Exception ex) { dep.Logger.Warning(ex, "The clean of scenario {0} failed", scn.scenarioName); }
+                await reportingManager.Start();
+                await run(schedulers);
+                await reportingManager.Stop();
+                foreach (var scn in TargetScenarios.Where(x => x.scenarioClean != null))
+                {
+                    try { await scn.scenarioClean.Value.Invoke(new InitContext(dep.Logger, scenarioInfo(scn))); }
+                    catch (Exception ex) { dep.Logger.Warning(ex, "The clean of scenario {0} failed", scn.scenarioName); }
+                }
             }
-            setOperation(OperationType.None);
+            finally
+            {
+                // a failed run leaves the node idle too, so the coordinator does not wait on it
+                setOperation(OperationType.None);
+            }
             dep.LogInfo("Bombing is finished.");
             return null;
         }

@@ -233,10 +233,13 @@ namespace NBomber.DomainServices.Cluster.Coordinator
 
                 var headers = MessageHeadersModule.genWithRespTopic(_sessionId, settings.ClientId);
                 var ready = new ConcurrentDictionary<string, bool>();
+                var started = DateTime.UtcNow;
+                var lastSeen = new ConcurrentDictionary<string, DateTime>(agents.Select(x => KeyValuePair.Create(x.AgentId, started)));
 
                 using (var sub = natsClient.SubscribeAsync(headers.ResponseTopic.Value, (_, args) =>
                 {
                     var res = MsgPack.deserialize<Message<AgentNodeInfo>>(args.Message.Data).Payload;
+                    if (lastSeen.ContainsKey(res.AgentId)) lastSeen[res.AgentId] = DateTime.UtcNow;
 
                     // An agent counts once it reports it is idle again.
                     if (agents.Any(x => x.AgentId == res.AgentId) && res.NodeInfo.CurrentOperation == OperationType.None
@@ -246,14 +249,26 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     }
                 }))
                 {
-                    // Ends when every given agent has reported idle, polling every 20 ms. The
-                    // counter is read with Volatile because the subscription handler increments it
-                    // on another thread.
-                    for (var i = 0; !earlyStop && Volatile.Read(ref counter) != agents.Length; i++)
+                    // Ends when every given agent has reported idle, polling every 20 ms, or as
+                    // soon as an agent has not answered for RESPONSE_TIMEOUT. The counter is read
+                    // with Volatile because the subscription handler increments it on another
+                    // thread.
+                    var nextAsk = DateTime.MinValue;
+                    while (!earlyStop && Volatile.Read(ref counter) != agents.Length)
                     {
                         // The agents are asked again every second until all of them are idle.
-                        if (i % 50 == 0)
+                        if (DateTime.UtcNow >= nextAsk)
+                        {
                             natsClient.Publish(settings.AgentsTopic, MsgPack.serialize(new Message<AgentCommand>(headers, AgentCommand.GetNodeInfo)));
+                            nextAsk = DateTime.UtcNow + Constants.ONE_SEC;
+                        }
+                        var silent = lastSeen.FirstOrDefault(x => DateTime.UtcNow - x.Value > Constants.Cluster.RESPONSE_TIMEOUT);
+                        if (silent.Key != null)
+                        {
+                            result = FSharpResult<Unit, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(
+                                new TimeoutException($"Agent {silent.Key} does not answer")));
+                            earlyStop = true;
+                        }
                         await Task.Delay(20);
                     }
                 }
