@@ -11,7 +11,8 @@ namespace NBomber.Domain.Stats
     /// the sorted values, and status codes.</summary>
     internal static partial class Statistics
     {
-        private static int percent(int count, int all) => all > 0 ? (int)Math.Round(count * 100.0 / all) : 0;
+        /// <summary>count as a whole percent of all; 0 when there is nothing.</summary>
+        internal static int percent(int count, int all) => all > 0 ? (int)Math.Round(count * 100.0 / all) : 0;
 
         /// <summary>Nearest-rank percentile of sorted values.</summary>
         private static double percentile(double[] sorted, double p) =>

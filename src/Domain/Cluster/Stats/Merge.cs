@@ -28,14 +28,12 @@ namespace NBomber.Domain.Cluster.Stats
             return Math.Sqrt(Math.Max(0, moment - mean * mean));
         }
 
-        private static int percent(int count, int all) => all > 0 ? (int)Math.Round(count * 100.0 / all) : 0;
-
         /// <summary>Request and status-code percents of a merged step or scenario, out of all its
         /// requests, ok and fail together.</summary>
         private static Contracts.Stats.MeasurementStats withPercents(Contracts.Stats.MeasurementStats stats, int all) =>
-            new(new Contracts.Stats.RequestStats(stats.Request.Count, percent(stats.Request.Count, all), stats.Request.RPS),
+            new(new Contracts.Stats.RequestStats(stats.Request.Count, NS.percent(stats.Request.Count, all), stats.Request.RPS),
                 stats.Latency, stats.DataTransfer,
-                stats.StatusCodes.Select(x => new Contracts.Stats.StatusCodeStats(x.StatusCode, x.IsError, x.Message, x.Count, percent(x.Count, all))).ToArray());
+                stats.StatusCodes.Select(x => new Contracts.Stats.StatusCodeStats(x.StatusCode, x.IsError, x.Message, x.Count, NS.percent(x.Count, all))).ToArray());
 
         internal static class RequestStats
         {
