@@ -49,7 +49,9 @@ namespace LoadCluster.Tests
             Assert.InRange(login.Ok.Request.Count, 10, 70);
             Assert.Equal(login.Ok.Request.Count, buy.Ok.Request.Count, 1.0);
             Assert.Equal(0, login.Fail.Request.Count);
-            Assert.True(login.Ok.Latency.MeanMs >= 18 && buy.Ok.Latency.MeanMs >= 38 && buy.Ok.Latency.MeanMs > login.Ok.Latency.MeanMs);
+            // medians: a loaded machine stretches a few iterations, and a timer may fire a few ms early
+            Assert.True(login.Ok.Latency.Percent50 >= 15 && buy.Ok.Latency.Percent50 >= 35 && buy.Ok.Latency.Percent50 > login.Ok.Latency.Percent50,
+                $"login {login.Ok.Latency.Percent50} ms, buy {buy.Ok.Latency.Percent50} ms");
             Assert.True(buy.Ok.Latency.MinMs <= buy.Ok.Latency.Percent50 && buy.Ok.Latency.Percent50 <= buy.Ok.Latency.MaxMs);
             Assert.Equal(300L * buy.Ok.Request.Count, buy.Ok.DataTransfer.AllBytes);
             Assert.Equal("200", Assert.Single(login.Ok.StatusCodes).StatusCode);
