@@ -39,9 +39,8 @@ namespace NBomber.DomainServices
                 ? ctx.Config.Value.ClusterSettings
                 : new ClusterSettings(NodeType.SingleNode, getClusterId(ctx), "", null, null, null, null, null);
             var cordTargets = cs.CoordinatorTargetScenarios ?? FSharpOption<FSharpList<string>>.Some(FSharpList<string>.Empty);
-            var defaults = cs.DefaultSettings ?? FSharpOption<DefaultSettings>.Some(new DefaultSettings(null));
-            if (defaults.Value.DisabledSinks == null)
-                defaults = FSharpOption<DefaultSettings>.Some(new DefaultSettings(FSharpOption<FSharpList<string>>.Some(FSharpList<string>.Empty)));
+            var defaults = cs.DefaultSettings?.Value.DisabledSinks != null ? cs.DefaultSettings
+                : FSharpOption<DefaultSettings>.Some(new DefaultSettings(FSharpOption<FSharpList<string>>.Some(FSharpList<string>.Empty)));
             var clusterSettings = new ClusterSettings(cs.NodeType, cs.ClusterId, cs.NATSServerURL, cs.AgentGroup, cs.AgentsCount, cs.AgentGroups,
                 cordTargets, defaults);
 

@@ -25,9 +25,6 @@ namespace NBomber.FSharp
 
         internal static Response<object> fail(string statusCode = "", string message = "", long sizeBytes = 0) =>
             new(statusCode, true, sizeBytes, message, null);
-
-        internal static Response<T> fail<T>(string statusCode = "", string message = "", long sizeBytes = 0) =>
-            new(statusCode, true, sizeBytes, message, default);
     }
 
     internal static class Scenario

@@ -100,40 +100,37 @@ namespace NBomber.Infra
         internal static void LogError(this IGlobalDependency dep, string msg) => dep?.Logger?.Error(msg);
         internal static void LogFatal(this IGlobalDependency dep, Exception ex, string msg) => dep?.Logger?.Fatal(ex, msg);
     }
-}
 
-namespace NBomber.Infra
-{
     internal static class Operation
     {
-    internal static class Retry
-    {
-        /// <summary>Calls f until it returns Ok, waiting delay after each Error.</summary>
-        internal static async Task<FSharpResult<T, E>> retryForever<T, E>(TimeSpan delay, FSharpFunc<Unit, Task<FSharpResult<T, E>>> f)
+        internal static class Retry
         {
-            while (true)
+            /// <summary>Calls f until it returns Ok, waiting delay after each Error.</summary>
+            internal static async Task<FSharpResult<T, E>> retryForever<T, E>(TimeSpan delay, FSharpFunc<Unit, Task<FSharpResult<T, E>>> f)
             {
-                var result = await f.Invoke(null);
-                if (result.IsOk) return result;
-                await Task.Delay(delay);
+                while (true)
+                {
+                    var result = await f.Invoke(null);
+                    if (result.IsOk) return result;
+                    await Task.Delay(delay);
+                }
             }
-        }
 
-        /// <summary>Calls f until it returns Ok or the timeout passes (then the last Error),
-        /// waiting delay after each Error; onError (may be null) sees each Error.</summary>
-        internal static async Task<FSharpResult<T, E>> retryDuring<T, E>(TimeSpan timeout, TimeSpan delay,
-            FSharpFunc<Unit, Task<FSharpResult<T, E>>> f, FSharpFunc<E, Unit> onError)
-        {
-            var deadline = DateTime.UtcNow + timeout;
-            while (true)
+            /// <summary>Calls f until it returns Ok or the timeout passes (then the last Error),
+            /// waiting delay after each Error; onError (may be null) sees each Error.</summary>
+            internal static async Task<FSharpResult<T, E>> retryDuring<T, E>(TimeSpan timeout, TimeSpan delay,
+                FSharpFunc<Unit, Task<FSharpResult<T, E>>> f, FSharpFunc<E, Unit> onError)
             {
-                var result = await f.Invoke(null);
-                if (result.IsOk) return result;
-                onError?.Invoke(result.ErrorValue);
-                if (DateTime.UtcNow + delay >= deadline) return result;
-                await Task.Delay(delay);
+                var deadline = DateTime.UtcNow + timeout;
+                while (true)
+                {
+                    var result = await f.Invoke(null);
+                    if (result.IsOk) return result;
+                    onError?.Invoke(result.ErrorValue);
+                    if (DateTime.UtcNow + delay >= deadline) return result;
+                    await Task.Delay(delay);
+                }
             }
         }
     }
-}
 }

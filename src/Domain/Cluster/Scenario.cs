@@ -110,7 +110,7 @@ namespace NBomber.Domain.Cluster
                                 customSettings: x.customSettings,
                                 sinks: x.sinks,
                                 scenarioClean: x.scenarioClean,
-                                    run: x.run)),
+                                run: x.run)),
                             registeredScenarios));
 
             /// <summary>

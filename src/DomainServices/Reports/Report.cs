@@ -152,7 +152,7 @@ namespace NBomber.DomainServices.Reports
                 sb.AppendLine($"## {section.Title}").AppendLine();
                 if (section.Note != "")
                     sb.AppendLine(section.Note).AppendLine();
-                sb                  .AppendLine(line(section.Headers)).AppendLine(line(section.Headers.Select(_ => "---").ToArray()));
+                sb.AppendLine(line(section.Headers)).AppendLine(line(section.Headers.Select(_ => "---").ToArray()));
                 foreach (var row in section.Rows)
                     sb.AppendLine(line(row));
                 sb.AppendLine();

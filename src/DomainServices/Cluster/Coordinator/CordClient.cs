@@ -325,7 +325,6 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     {
                         try
                         {
-
                             // The same timeout bounds each request's wait for a reply and the
                             // retry window. A request with no reply throws and ends up as
                             // CommunicationError.
@@ -352,7 +351,6 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     {
                         try
                         {
-
                             // As in GetRealtimeStats, one timeout serves both the per-request wait
                             // and the retry window.
                             var msg = await request(agent, AgentCommand.GetFinalStats, timeout);
