@@ -26,18 +26,27 @@ namespace LoadCluster.Tests
         private readonly Nats nats;
         public CoordinatorTests(Nats nats) => this.nats = nats;
 
-        /// <summary>The ok iterations of each scenario on every node of the test.</summary>
-        private readonly ConcurrentDictionary<string, int> done = new();
+        /// <summary>The ok iterations of each scenario on every node of the test, in bombing and in
+        /// warm-up, and when each operation's first iteration came.</summary>
+        private readonly ConcurrentDictionary<string, int> done = new(), warmed = new();
+        private readonly ConcurrentDictionary<OperationType, DateTime> first = new();
 
-        private ScenarioProps scenario(string name) =>
-            Scn.withLoadSimulations(Scn.withWarmUpDuration(TimeSpan.FromMilliseconds(300), Scn.create(name, async ctx =>
+        private ScenarioProps scenario(string name, Func<ScenarioProps, ScenarioProps> warmUp) =>
+            Scn.withLoadSimulations(warmUp(Scn.create(name, async ctx =>
             {
                 var res = await Step.run("step", ctx, async () => { await Task.Delay(50); return Response.ok("200", 10); });
-                if (((ScenarioContext.uv)ctx)._scnActor._currentOperation == OperationType.Bombing) done.AddOrUpdate(name, 1, (_, n) => n + 1);
+                var operation = ((ScenarioContext.uv)ctx)._scnActor._currentOperation;
+                (operation == OperationType.Bombing ? done : warmed).AddOrUpdate(name, 1, (_, n) => n + 1);
+                first.TryAdd(operation, DateTime.UtcNow);
                 return res;
             })), LoadSimulation.NewKeepConstant(2, TimeSpan.FromSeconds(6)));
 
-        private ScenarioProps[] all() => new[] { scenario("s1"), scenario("s2"), scenario("s3") };
+        private ScenarioProps[] all() => new[]
+        {
+            scenario("s1", x => Scn.withWarmUpDuration(TimeSpan.FromMilliseconds(300), x)),
+            scenario("s2", x => Scn.withWarmUpDuration(TimeSpan.FromMilliseconds(300), x)),
+            scenario("s3", Scn.withoutWarmUp)
+        };
 
         private static readonly FSharpList<AgentGroupSettings> groups =
             list(new AgentGroupSettings("A", list("s1")), new AgentGroupSettings("B", list("s1", "s2")));
@@ -86,9 +95,16 @@ namespace LoadCluster.Tests
                 Assert.Equal(done[scn.ScenarioName], scn.OkCount);
             Assert.True(done["s1"] > done["s3"]);
             Assert.Equal(stats.ScenarioStats.Sum(x => x.OkCount), stats.AllOkCount);
+            // only the scenarios with a warm-up are warmed up, and the coordinator waits on s2 (agent B's) for its 300 ms alone
+            Assert.Equal(new[] { "s1", "s2" }, warmed.Keys.OrderBy(x => x));
+            Assert.InRange(first[OperationType.Bombing] - first[OperationType.WarmUp], TimeSpan.Zero, TimeSpan.FromSeconds(4.5));
+            // the merged load simulation is the cluster's: s1's 2 copies on 3 nodes, s2's on agent B alone
+            Assert.Equal(new LoadSimulationStats("keep_constant", 6), stats.ScenarioStats.Single(x => x.ScenarioName == "s1").LoadSimulationStats);
+            Assert.Equal(new LoadSimulationStats("keep_constant", 2), stats.ScenarioStats.Single(x => x.ScenarioName == "s2").LoadSimulationStats);
 
             // realtime stats of s2, which only agent B runs, came through the coordinator's stream
-            Assert.Contains(session.TimeLineHistory, x => x.ScenarioStats.Any(s => s.ScenarioName == "s2" && s.OkCount > 0));
+            Assert.Contains(session.TimeLineHistory, x => x.ScenarioStats.Any(s => s.ScenarioName == "s2" && s.OkCount > 0
+                && s.LoadSimulationStats.Equals(new LoadSimulationStats("keep_constant", 2))));
 
             Assert.Equal(2, stats.Thresholds.Length);
             Assert.False(stats.Thresholds.Single(x => x.CheckExpression.Contains("p95")).IsFailed);

@@ -108,14 +108,14 @@ namespace NBomber.DomainServices.TestHost
             });
 
         /// <summary>Runs the enabled schedulers to their end; a disabled one (a scenario the
-        /// coordinator only gathers stats of) just lasts its planned span, or until stopped.</summary>
-        private async Task run(FSharpList<ScenarioScheduler.Scheduler> schedulers)
+        /// coordinator only gathers stats of) just lasts its given span, or until stopped.</summary>
+        private async Task run(FSharpList<ScenarioScheduler.Scheduler> schedulers, Func<Scenario, TimeSpan> span)
         {
             _schedulers = schedulers;
             await Task.WhenAll(schedulers.Select(async x =>
             {
                 if (x._scenario.enabled) { await x.Start(); return; }
-                var end = DateTime.UtcNow + plannedDuration(x._scenario);
+                var end = DateTime.UtcNow + span(x._scenario);
                 while (!x.IsStopped && DateTime.UtcNow < end) await Task.Delay(100);
             }));
         }
@@ -124,7 +124,7 @@ namespace NBomber.DomainServices.TestHost
         {
             dep.LogInfo("Starting warm up: {0}", string.Join(", ", scenarios.Select(x => x.scenarioName)));
             setOperation(OperationType.WarmUp);
-            try { await run(schedulers); }
+            try { await run(ListModule.OfSeq(schedulers.Where(x => scenarios.Any(s => s.scenarioName == x._scenario.scenarioName))), x => x.warmUpDuration.Value); }
             finally { setOperation(OperationType.None); }
             return null;
         }
@@ -141,7 +141,7 @@ namespace NBomber.DomainServices.TestHost
             try
             {
                 await reportingManager.Start();
-                await run(schedulers);
+                await run(schedulers, plannedDuration);
                 await reportingManager.Stop();
                 foreach (var scn in TargetScenarios.Where(x => x.scenarioClean != null))
                 {

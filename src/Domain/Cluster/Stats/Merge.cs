@@ -92,10 +92,14 @@ namespace NBomber.Domain.Cluster.Stats
         internal static partial class ScenarioStats
         {
             /// <summary>One scenario's stats from every node as the coordinator sees it: under the
-            /// coordinator's load simulation stats, steps merged by name in first-seen order.</summary>
+            /// coordinator's load simulation stats, or the nodes' summed when the coordinator runs
+            /// none of it; steps merged by name in first-seen order.</summary>
             internal static Contracts.Stats.ScenarioStats merge(LoadSimulationStats simulationStats, IEnumerable<Contracts.Stats.ScenarioStats> items)
             {
                 var all = items.ToArray();
+                var running = all.Select(x => x.LoadSimulationStats).Where(x => x.SimulationName != "").ToArray();
+                if (simulationStats.SimulationName == "" && running.Length > 0)
+                    simulationStats = new LoadSimulationStats(running[0].SimulationName, running.Sum(x => x.Value));
                 var stepStats = all.SelectMany(steps)
                     .GroupBy(getStepName)
                     .Select(g => mergeSteps(Tuple.Create(g.Key, (IEnumerable<Contracts.Stats.StepStats>)g)))
