@@ -144,6 +144,10 @@ namespace LoadCluster.Tests
             var (cord, agents) = await bombing("session-3", agent);
             using var _ = cord;
 
+            // the agent is busy bombing: each wait for it to be ready ends after its response wait
+            var second = TimeSpan.FromSeconds(1);
+            var busy = await cord.WaitOnAllAgentsReady(agents, second, second, second).WaitAsync(TimeSpan.FromSeconds(8));
+            Assert.True(busy.IsError);
             await sendCluster(cord, "session-3", ClusterCommand.NewStopScenario("s1", "why"));
             await Task.Delay(1000);
             await sendCluster(cord, "session-3", ClusterCommand.NewStopTest("done"));

@@ -95,13 +95,19 @@ internal static partial class Env
         var scRes = Domain.ScenarioModule.createScenarios(context.Scenarios);
         // Scenario errors are returned before session args are built.
         if (scRes.IsError)
+        {
+            Infra.Logger.disposeLogger(logger);
             return FSharpResult<EnvState, Errors.IFault>.NewError(scRes.ErrorValue);
+        }
 
         var scenarios = scRes.ResultValue;
 
         var saRes = NBomberContext.createSessionArgs(sessionArgs, context);
         if (saRes.IsError)
+        {
+            Infra.Logger.disposeLogger(logger);
             return FSharpResult<EnvState, Errors.IFault>.NewError(saRes.ErrorValue);
+        }
 
         var sa = saRes.ResultValue;
         return FSharpResult<EnvState, Errors.IFault>.NewOk(new EnvState(dep, scenarios, context, envArgs, nodeInfo, sa));

@@ -34,7 +34,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             Task<FSharpResult<Unit, Errors.IFault>> Reply<T>(string topic, T payload);
             Task<FSharpResult<Unit, Errors.IFault>> PublishAgentCommand(AgentCommand command);
             Task<FSharpResult<FSharpList<AgentNodeInfo>, Errors.IFault>> GetAvailableAgents(TimeSpan timeout);
-            Task<FSharpResult<Unit, Errors.IFault>> WaitOnAgentsInit(FSharpList<AgentNodeInfo> agents);
+            Task<FSharpResult<Unit, Errors.IFault>> WaitOnAgentsInit(FSharpList<AgentNodeInfo> agents, TimeSpan? responseWait = null);
             Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout, TimeSpan retryDelay, TimeSpan responseWait);
             Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout);
             Task<FSharpResult<AgentRealtimeStats, Errors.IFault>> GetRealtimeStats(AgentNodeInfo agent, TimeSpan duration, TimeSpan timeout);
@@ -225,7 +225,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     null);
             }
 
-            public async Task<FSharpResult<Unit, Errors.IFault>> WaitOnAgentsInit(FSharpList<AgentNodeInfo> agents)
+            public async Task<FSharpResult<Unit, Errors.IFault>> WaitOnAgentsInit(FSharpList<AgentNodeInfo> agents, TimeSpan? responseWait = null)
             {
                 var earlyStop = false;
                 var result = FSharpResult<Unit, Errors.IFault>.NewOk(null);
@@ -250,7 +250,8 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 }))
                 {
                     // Ends when every given agent has reported idle, polling every 20 ms, or as
-                    // soon as an agent has not answered for RESPONSE_TIMEOUT. The counter is read
+                    // soon as an agent has not answered for RESPONSE_TIMEOUT, or once a given
+                    // responseWait has passed without all of them idle. The counter is read
                     // with Volatile because the subscription handler increments it on another
                     // thread.
                     var nextAsk = DateTime.MinValue;
@@ -269,6 +270,12 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                                 new TimeoutException($"Agent {silent.Key} does not answer")));
                             earlyStop = true;
                         }
+                        if (DateTime.UtcNow - started > responseWait)
+                        {
+                            result = FSharpResult<Unit, Errors.IFault>.NewError(Errors.ClusterError.NewCommunicationError(
+                                new TimeoutException($"Agents are not ready within {responseWait.Value}")));
+                            earlyStop = true;
+                        }
                         await Task.Delay(20);
                     }
                 }
@@ -280,13 +287,13 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             public Task<FSharpResult<Unit, Errors.IFault>> WaitOnAllAgentsReady(FSharpList<AgentNodeInfo> agents, TimeSpan timeout, TimeSpan retryDelay, TimeSpan responseWait)
             {
                 // Each attempt calls WaitOnAgentsInit afresh, which subscribes again and counts
-                // idle agents from zero.
+                // idle agents from zero, and ends after responseWait at the latest.
                 return Retry.retryDuring(
                     timeout,
                     retryDelay,
                     FSharpFunc<Unit, Task<FSharpResult<Unit, Errors.IFault>>>.FromConverter(async _ =>
                     {
-                        var res = await WaitOnAgentsInit(agents);
+                        var res = await WaitOnAgentsInit(agents, responseWait);
                         return res;
                     }),
                     null);

@@ -190,11 +190,11 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     var getReportingSink = FuncConvert.FromFunc<ILogger, Scenario, TimeSpan, StatsActor>(
                         (logger, scenario, reportingInterval) => new StatsActor(logger, scenario, reportingInterval, FSharpOption<FSharpFunc<LoadSimulationStats, FSharpFunc<IEnumerable<ScenarioStats>, ScenarioStats>>>.Some(mergeStats)));
 
-                    // Schedulers are built for every cluster target scenario.
+                    // Schedulers are built for the cluster's warm-up scenarios.
                     // getScenarioClusterCount lets each scheduler size its load against the
                     // cluster-wide count.
                     var warmupSchedulers =
-                        testHost.CreateScenarioSchedulers(clusterTargetScenarios,
+                        testHost.CreateScenarioSchedulers(clusterWarmupScenarios,
                                                           ScenarioOperation.WarmUpScenario,
                                                           FSharpOption<FSharpFunc<string, int>>.Some(getScenarioClusterCount),
                                                           FSharpOption<FSharpFunc<ILogger, FSharpFunc<Scenario, FSharpFunc<TimeSpan, StatsActor>>>>.Some(getReportingSink));
