@@ -124,7 +124,7 @@ namespace NBomber.DomainServices.TestHost
         {
             dep.LogInfo("Starting warm up: {0}", string.Join(", ", scenarios.Select(x => x.scenarioName)));
             setOperation(OperationType.WarmUp);
-            try { await run(ListModule.OfSeq(schedulers.Where(x => scenarios.Any(s => s.scenarioName == x._scenario.scenarioName))), x => x.warmUpDuration.Value); }
+            try { await run(schedulers, x => x.warmUpDuration.Value); }
             finally { setOperation(OperationType.None); }
             return null;
         }
