@@ -32,45 +32,39 @@ namespace StepRunners
 
                 // Latency is taken right after the await, before any stats work, so bookkeeping
                 // time is never counted as step time.
-                var endTime = ctx.sw.Elapsed;
-                var latency = endTime - startTime;
+                var latency = ctx.sw.Elapsed - startTime;
 
-                var dataSize = res.SizeBytes;
                 // Interlocked because many copies of the scenario may add to the same counter at
                 // once.
-                Interlocked.Add(ref ctx._scenarioDataSize, dataSize);
+                Interlocked.Add(ref ctx._scenarioDataSize, res.SizeBytes);
 
-                var stepStats = new NBomber.Contracts.Internal.Measurement(name, false, 0, res, timeBucket, latency);
+                var measurement = new Measurement(name, false, 0, res, timeBucket, latency);
                 // Stats go to the actor's queue rather than being updated here, so the step never
                 // waits on aggregation.
-                ctx._scnActor._queue.Enqueue(ScenarioStatsActor.ActorMessage.NewAddMeasurement(stepStats));
+                ctx._scnActor._queue.Enqueue(ScenarioStatsActor.ActorMessage.NewAddMeasurement(measurement));
 
                 return res;
             }
             catch (OperationCanceledException)
             {
-                var endTime = ctx.sw.Elapsed;
-                var latency = endTime - startTime;
+                var latency = ctx.sw.Elapsed - startTime;
 
                 var timeout = ResponseInternal.failTimeout<T>();
-                var stepStats = new NBomber.Contracts.Internal.Measurement(name, false, 0, timeout, timeBucket, latency);
-                ctx._scnActor._queue.Enqueue(ScenarioStatsActor.ActorMessage.NewAddMeasurement(stepStats));
+                var measurement = new Measurement(name, false, 0, timeout, timeBucket, latency);
+                ctx._scnActor._queue.Enqueue(ScenarioStatsActor.ActorMessage.NewAddMeasurement(measurement));
 
                 return timeout;
             }
             catch (Exception ex)
             {
-                var endTime = ctx.sw.Elapsed;
-                var latency = endTime - startTime;
+                var latency = ctx.sw.Elapsed - startTime;
 
-                // The cast to the interface is needed to reach Logger and ScenarioInfo.
-                IScenarioContext context = ctx;
-                context.Logger.Error(ex, "Unhandled exception for Scenario: {0}, Step: {1}", context.ScenarioInfo.ScenarioName, name);
+                ctx.Logger.Error(ex, "Unhandled exception for Scenario: {0}, Step: {1}", ctx.ScenarioInfo.ScenarioName, name);
                 // Any other exception becomes a failed response, so one crashing step does not end
                 // the whole run.
                 var failure = ResponseInternal.failUnhandled<T>(ex);
-                var stepSats = new NBomber.Contracts.Internal.Measurement(name, false, 0, failure, timeBucket, latency);
-                ctx._scnActor._queue.Enqueue(ScenarioStatsActor.ActorMessage.NewAddMeasurement(stepSats));
+                var measurement = new Measurement(name, false, 0, failure, timeBucket, latency);
+                ctx._scnActor._queue.Enqueue(ScenarioStatsActor.ActorMessage.NewAddMeasurement(measurement));
 
                 return failure;
             }
