@@ -161,19 +161,15 @@ namespace NBomber.Domain.Cluster
             }
 
             /// <summary>
-            /// Returns the names of the agent groups whose scenario list contains scnName, not
-            /// scenario names.
+            /// Returns the names of the agent groups whose scenario list contains scnName.
             /// </summary>
-            internal static FSharpList<string> getAgentGroupScenarios(
+            internal static FSharpList<string> getScenarioAgentGroups(
                 AgentsSessionArgs agentArgs, string scnName) =>
                     Microsoft.FSharp.Collections.ListModule.Map(
                         FuncConvert.FromFunc((AgentGroupSettings x) => x.agentGroup),
                         Microsoft.FSharp.Collections.ListModule.Filter(
                             FuncConvert.FromFunc((AgentGroupSettings x) =>
-                            {
-                                FSharpList<string> scenarios = x.scenarios;
-                                return NBomber.Extensions.Internal.String.contains(scnName, scenarios);
-                            }),
+                                NBomber.Extensions.Internal.String.contains(scnName, x.scenarios)),
                         agentArgs.agentsGroupSettings));
 
             /// <summary>
@@ -312,22 +308,22 @@ namespace NBomber.Domain.Cluster
                 string cordNodeId,
                 FSharpList<DomainTypes.Scenario> clusterTargetScenarios)
             {
-                var partitions = Microsoft.FSharp.Collections.SeqModule.Map(
+                var agentPartitions = Microsoft.FSharp.Collections.SeqModule.Map(
                     FuncConvert.FromFunc((AgentNodeInfo agent) => Tuple.Create(agent.agentId, new Dictionary<string, int>())),
                     agents);
 
                 // The coordinator is always given a publisher entry, whether or not it has target
                 // scenarios.
-                var everyNodeIsPublisher = Microsoft.FSharp.Collections.FSharpList<Tuple<string, Dictionary<string, int>>>
+                var coordinatorPartitions = Microsoft.FSharp.Collections.FSharpList<Tuple<string, Dictionary<string, int>>>
                     .Cons(Tuple.Create(cordNodeId, new Dictionary<string, int>()),
                         FSharpList<Tuple<string, Dictionary<string, int>>>.Empty);
 
                 var allPartitions = Dict.ofSeq<string, Dictionary<string, int>>(
                     Microsoft.FSharp.Collections.SeqModule.Append(
-                        everyNodeIsPublisher,
-                        partitions));
+                        coordinatorPartitions,
+                        agentPartitions));
 
-                var availableTargetScenarios = Dict.ofSeq<string, int>(Microsoft.FSharp.Collections.SeqModule.Map(
+                var partitionCounts = Dict.ofSeq<string, int>(Microsoft.FSharp.Collections.SeqModule.Map(
                     FuncConvert.FromFunc((DomainTypes.Scenario scn) => Tuple.Create(scn.scenarioName, 0)),
                     clusterTargetScenarios));
 
@@ -355,8 +351,8 @@ namespace NBomber.Domain.Cluster
                                 // Per-scenario counter that starts at 0, so the first node to run
                                 // a scenario gets partition 1. The same counter is read as the
                                 // total count when the result is built.
-                                var index = availableTargetScenarios[scn.scenarioName] + 1;
-                                availableTargetScenarios[scn.scenarioName] = index;
+                                var index = partitionCounts[scn.scenarioName] + 1;
+                                partitionCounts[scn.scenarioName] = index;
 
                                 allPartitions[agent.agentId][scn.scenarioName] = index;
                             }
@@ -370,11 +366,11 @@ namespace NBomber.Domain.Cluster
                 {
                     if (coordTargetScenarios.Contains(scn.scenarioName))
                     {
-                        var index2 = availableTargetScenarios[scn.scenarioName] + 1;
-                        availableTargetScenarios[scn.scenarioName] = index2;
+                        var index = partitionCounts[scn.scenarioName] + 1;
+                        partitionCounts[scn.scenarioName] = index;
 
-                        // add StartPartition for coordinator
-                        allPartitions[cordNodeId][scn.scenarioName] = index2;
+                        // the coordinator's partition
+                        allPartitions[cordNodeId][scn.scenarioName] = index;
                     }
                 }
 
@@ -388,7 +384,7 @@ namespace NBomber.Domain.Cluster
                                 Microsoft.FSharp.Collections.SeqModule.Map(
                                     FuncConvert.FromFunc((KeyValuePair<string, int> trg) => Tuple.Create(trg.Key, new ScenarioPartition(
                                         currentPartition: trg.Value,
-                                        allPartitions: availableTargetScenarios[trg.Key]))),
+                                        allPartitions: partitionCounts[trg.Key]))),
                                     publisher.Value)))),
                         allPartitions));
             }

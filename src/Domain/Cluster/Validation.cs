@@ -21,11 +21,11 @@ namespace NBomber.Domain.Cluster
             {
                 if (agentGroup != null)
                 {
-                    string v = agentGroup.Value;
+                    string group = agentGroup.Value;
 
-                    return string.IsNullOrWhiteSpace(v)
+                    return string.IsNullOrWhiteSpace(group)
                         ? FSharpResult<string, ClusterError>.NewError(ClusterError.AgentGroupEmpty)
-                        : FSharpResult<string, ClusterError>.NewOk(v);
+                        : FSharpResult<string, ClusterError>.NewOk(group);
                 }
 
                 return FSharpResult<string, ClusterError>.NewError(ClusterError.AgentGroupEmpty);
@@ -48,12 +48,12 @@ namespace NBomber.Domain.Cluster
             /// </summary>
             internal static FSharpResult<string, AppError> validate(ManualAgentSettings agents, FSharpOption<string> agentGroup)
             {
-                FSharpResult<string, ClusterError> _arg1 = Agent.Validation.checkEmptyName(agentGroup);
+                FSharpResult<string, ClusterError> nameResult = Agent.Validation.checkEmptyName(agentGroup);
 
                 // Rebuilt rather than reused because the result is typed to the next step.
-                FSharpResult<string, ClusterError> res = _arg1.IsError
-                    ? FSharpResult<string, ClusterError>.NewError(_arg1.ErrorValue)
-                    : Agent.Validation.checkExist(agents, _arg1.ResultValue);
+                FSharpResult<string, ClusterError> res = nameResult.IsError
+                    ? FSharpResult<string, ClusterError>.NewError(nameResult.ErrorValue)
+                    : Agent.Validation.checkExist(agents, nameResult.ResultValue);
 
                 return res.IsError
                     ? FSharpResult<string, AppError>.NewError(AppError.NewCluster(res.ErrorValue))

@@ -40,7 +40,7 @@ namespace NBomber.Domain.Cluster.Stats
             internal static Contracts.Stats.RequestStats merge(IEnumerable<Contracts.Stats.RequestStats> items)
             {
                 var all = items.ToArray();
-                return new Contracts.Stats.RequestStats(all.Sum(x => x.Count), (int)Math.Round(all.Average(x => (double)x.Percent)), all.Sum(x => x.RPS));
+                return new Contracts.Stats.RequestStats(all.Sum(x => x.Count), (int)Math.Round(all.Average(x => x.Percent)), all.Sum(x => x.RPS));
             }
         }
 

@@ -25,14 +25,13 @@ namespace NBomber.Domain.Cluster.Stats
             /// Takes a (step name, stats) pair, the shape a group-by on step name yields, and
             /// merges every node's stats for that step into one StepStats.
             /// </summary>
-            internal static Contracts.Stats.StepStats mergeSteps(Tuple<string, IEnumerable<Contracts.Stats.StepStats>> tupledArg)
+            internal static Contracts.Stats.StepStats mergeSteps(Tuple<string, IEnumerable<Contracts.Stats.StepStats>> stepGroup)
             {
-                // The step name is read but not passed on, so the merged result takes its name
-                // from whatever StepStats.merge does with the items.
-                var stepName = tupledArg.Item1;
+                // The merged result takes its name from whatever StepStats.merge does with the
+                // items.
                 // The group is materialized once so the merge walks a fixed array rather than
                 // re-running a lazy query.
-                var stepsStats = tupledArg.Item2.ToArray();
+                var stepsStats = stepGroup.Item2.ToArray();
 
                 return StepStats.merge(stepsStats);
             }

@@ -113,7 +113,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 // of its own targets.
                 var cordTargets = cordArgs.ClusterSettings.CoordinatorTargetScenarios.Value;
                 var getScenarioClusterCount = FuncConvert.FromFunc((string scnName) =>
-                    agents.Count(x => ScenarioCoordinator.getAgentGroupScenarios(agentArgs, scnName).Contains(x.AgentGroup))
+                    agents.Count(x => ScenarioCoordinator.getScenarioAgentGroups(agentArgs, scnName).Contains(x.AgentGroup))
                     + (cordTargets.Contains(scnName) ? 1 : 0));
 
                 var warmUp = await startWarmUp(testHost, cordClient, agents, agentArgs, clusterTargets, getScenarioClusterCount);
