@@ -46,17 +46,17 @@ internal static partial class Env
         var reportFolder = NBomberContext.getReportFolderOrDefault(oldSessionId, env.NBomberContext);
 
         // Only the session id changes; suite, name, cluster id and creation time carry over.
-        var ti = new TestInfo(
+        var testInfo = new TestInfo(
             sessionId, env.SessionArgs.TestInfo.TestSuite, env.SessionArgs.TestInfo.TestName, env.SessionArgs.TestInfo.ClusterId, env.SessionArgs.TestInfo.Created);
 
-        var sessionArgs = Extensions.Internal.Result.getOk(NBomberContext.createSessionArgs(ti, env.NBomberContext));
+        var sessionArgs = Extensions.Internal.Result.getOk(NBomberContext.createSessionArgs(testInfo, env.NBomberContext));
 
         // Only the node type changes.
-        var ni = new NodeInfo(
+        var nodeInfo = new NodeInfo(
             env.NodeInfo.MachineName, nodeType, env.NodeInfo.CurrentOperation, env.NodeInfo.OS, env.NodeInfo.DotNetVersion,
             env.NodeInfo.Processor, env.NodeInfo.CoresCount, env.NodeInfo.NBomberVersion);
 
-        var logger = createLogger(ti, ni, env.NBomberContext);
+        var logger = createLogger(testInfo, nodeInfo, env.NBomberContext);
         var oldLogger = env.Dep.Logger;
 
         // The new logger is stored before the old one is disposed, so Dep never holds a disposed
@@ -70,26 +70,26 @@ internal static partial class Env
         {
             Directory.Delete(reportFolder, recursive: true);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             // ignored
         }
 
         // Node info and session args are assigned only after the logger swap and folder removal.
-        env.NodeInfo = ni;
+        env.NodeInfo = nodeInfo;
         env.SessionArgs = sessionArgs;
     }
 
     internal static FSharpResult<EnvState, Errors.IFault> init(EnvArgs envArgs, NBomber.Contracts.NBomberContext context)
     {
         // The "temporary-" id lasts until updateFor assigns a real session id.
-        var sessionArgs = new TestInfo($"temporary-{Infra.Dependency.createSessionId()}", NBomberContext.getTestSuite(context),
+        var testInfo = new TestInfo($"temporary-{Infra.Dependency.createSessionId()}", NBomberContext.getTestSuite(context),
             NBomberContext.getTestName(context), NBomberContext.getClusterId(context), DateTime.UtcNow);
 
         var version = typeof(NBomber.Contracts.NBomberContext).Assembly.GetName().Version;
         var nodeInfo = Infra.NodeInfoModule.init(NodeType.SingleNode, version);
         var appType = Infra.NodeInfoModule.getApplicationType();
-        var logger = createLogger(sessionArgs, nodeInfo, context);
+        var logger = createLogger(testInfo, nodeInfo, context);
         var dep = Infra.Dependency.create(appType, logger, context);
 
         var scRes = Domain.ScenarioModule.createScenarios(context.Scenarios);
@@ -102,14 +102,14 @@ internal static partial class Env
 
         var scenarios = scRes.ResultValue;
 
-        var saRes = NBomberContext.createSessionArgs(sessionArgs, context);
+        var saRes = NBomberContext.createSessionArgs(testInfo, context);
         if (saRes.IsError)
         {
             Infra.Logger.disposeLogger(logger);
             return FSharpResult<EnvState, Errors.IFault>.NewError(saRes.ErrorValue);
         }
 
-        var sa = saRes.ResultValue;
-        return FSharpResult<EnvState, Errors.IFault>.NewOk(new EnvState(dep, scenarios, context, envArgs, nodeInfo, sa));
+        var sessionArgs = saRes.ResultValue;
+        return FSharpResult<EnvState, Errors.IFault>.NewOk(new EnvState(dep, scenarios, context, envArgs, nodeInfo, sessionArgs));
     }
 }

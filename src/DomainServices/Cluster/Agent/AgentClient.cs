@@ -69,10 +69,10 @@ namespace NBomber.DomainServices.Cluster.Agent
             /// existing ones.
             /// </summary>
             internal void subscribeOnTopics() {
-                IAsyncSubscription subscription = natsClient.SubscribeAsync(this.settings.ClusterTopic, new EventHandler<MsgHandlerEventArgs>(this.onClusterTopicHandler));
-                IAsyncSubscription asyncSubscription = this.natsClient.SubscribeAsync(this.settings.AgentsTopic, new EventHandler<MsgHandlerEventArgs>(this.onAgentCommandsTopicHandler));
-                IAsyncSubscription asyncSubscription2 = this.natsClient.SubscribeAsync(this.settings.StatsTopic, new EventHandler<MsgHandlerEventArgs>(this.onAgentStatsTopicHandler));
-                _subscriptions.AddRange(new[] { subscription, asyncSubscription, asyncSubscription2 });
+                IAsyncSubscription clusterSubscription = natsClient.SubscribeAsync(this.settings.ClusterTopic, new EventHandler<MsgHandlerEventArgs>(this.onClusterTopicHandler));
+                IAsyncSubscription agentCommandsSubscription = this.natsClient.SubscribeAsync(this.settings.AgentsTopic, new EventHandler<MsgHandlerEventArgs>(this.onAgentCommandsTopicHandler));
+                IAsyncSubscription statsSubscription = this.natsClient.SubscribeAsync(this.settings.StatsTopic, new EventHandler<MsgHandlerEventArgs>(this.onAgentStatsTopicHandler));
+                _subscriptions.AddRange(new[] { clusterSubscription, agentCommandsSubscription, statsSubscription });
             }
         }
 

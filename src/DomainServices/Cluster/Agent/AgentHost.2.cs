@@ -92,16 +92,15 @@ namespace NBomber.DomainServices.Cluster.Agent
                 // Reset runs before the test host's cluster commands are wired to the client.
                 // Those commands then go out under the current session id.
                 this.agentClient.ResetSession(this._dep, this._currentSessionId);
-                AgentClient.IAgentClient client = this.agentClient;
-                IDisposable subscription = CommonExtensions.SubscribeToObservable<ClusterCommand>(this._testHost.ClusterCommandStream, FSharpFunc<ClusterCommand, Unit>.FromConverter(command =>
+                _ = CommonExtensions.SubscribeToObservable<ClusterCommand>(this._testHost.ClusterCommandStream, FSharpFunc<ClusterCommand, Unit>.FromConverter(command =>
                 {
-                    Task<FSharpResult<Unit, Errors.IFault>> publishTask = client.PublishClusterCommand(command);
+                    _ = this.agentClient.PublishClusterCommand(command);
                     return null;
                 }));
                 Task<FSharpResult<FSharpList<Scenario>, Errors.IFault>> initTask = this._testHost.StartInit(sessionArgs);
                 // Init is not awaited here, so handleCommand returns at once. Failures surface
                 // only through the log written in handleInitResult.
-                Task<FSharpResult<FSharpList<Scenario>, Unit>> initResult = this.handleInitResult(initTask);
+                _ = this.handleInitResult(initTask);
             }
 
             /// <summary>
@@ -111,7 +110,7 @@ namespace NBomber.DomainServices.Cluster.Agent
             private async Task<FSharpResult<FSharpList<Scenario>, Unit>> handleInitResult(Task<FSharpResult<FSharpList<Scenario>, Errors.IFault>> initTask)
             {
                 FSharpResult<FSharpList<Scenario>, Errors.IFault> result = await initTask;
-                if (result.Tag == 1)
+                if (result.IsError)
                 {
                     NBomber.Infra.LogExt.LogError(this._dep, result.ErrorValue.Message);
                     return FSharpResult<FSharpList<Scenario>, Unit>.NewError(null);
@@ -126,33 +125,32 @@ namespace NBomber.DomainServices.Cluster.Agent
             /// </summary>
             internal FSharpResult<AgentCommand, string> validateCommand(Message<AgentCommand> msg)
             {
-                AgentCommand message = msg.Payload;
-                if (message.Tag == 0)
+                AgentCommand command = msg.Payload;
+                if (command.IsGetNodeInfo)
                 {
                     return FSharpResult<AgentCommand, string>.NewOk(msg.Payload);
                 }
-                if (message.Tag == 1)
+                if (command.IsStartNewSession)
                 {
                     return FSharpResult<AgentCommand, string>.NewOk(msg.Payload);
                 }
-                if (message.Tag == 7)
+                if (command.IsGetFinalStats)
                 {
                     return FSharpResult<AgentCommand, string>.NewOk(msg.Payload);
                 }
-                if (message.Tag == 6)
+                if (command.IsGetRealtimeStats)
                 {
                     return FSharpResult<AgentCommand, string>.NewOk(msg.Payload);
                 }
                 // StartInit must match the session and also resolve to session args for this
                 // agent's group.
-                if (message.Tag == 2)
+                if (command.IsStartInit)
                 {
-                    AgentCommand.StartInit startInit = (AgentCommand.StartInit)message;
-                    AgentsSessionArgs agentsArgs = startInit._agentsArgs;
-                    FSharpResult<AgentCommand, string> source = AgentHost.validateCurrentSession(this, msg);
-                    if (source.Tag == 1)
+                    AgentsSessionArgs agentsArgs = ((AgentCommand.StartInit)command)._agentsArgs;
+                    FSharpResult<AgentCommand, string> sessionCheck = AgentHost.validateCurrentSession(this, msg);
+                    if (sessionCheck.IsError)
                     {
-                        return FSharpResult<AgentCommand, string>.NewError(source.ErrorValue);
+                        return FSharpResult<AgentCommand, string>.NewError(sessionCheck.ErrorValue);
                     }
                     // A None from toSessionArgs means this agent's group is not part of the
                     // request. handleCommand relies on this check so its GetValue call on the same
@@ -175,7 +173,7 @@ namespace NBomber.DomainServices.Cluster.Agent
             {
                 FSharpResult<Unit, string> result;
                 FSharpResult<AgentCommand, string> validation = this.validateCommand(msg);
-                if (validation.Tag == 1)
+                if (validation.IsError)
                 {
                     result = FSharpResult<Unit, string>.NewError(validation.ErrorValue);
                 }
@@ -204,11 +202,11 @@ namespace NBomber.DomainServices.Cluster.Agent
                         {
                             // Only scenarios that need warm-up are taken. When none do, no
                             // schedulers are created and no warm-up runs.
-                            FSharpList<Scenario> items = ScenarioModule.getScenariosForWarmUp(this._testHost.TargetScenarios);
-                            if (items.Length > 0)
+                            FSharpList<Scenario> warmUpScenarios = ScenarioModule.getScenariosForWarmUp(this._testHost.TargetScenarios);
+                            if (warmUpScenarios.Length > 0)
                             {
-                                var schedulers = this._testHost.CreateScenarioSchedulers(items, ScenarioOperation.WarmUpScenario, null, null);
-                                Task<Unit> warmUpTask = this._testHost.StartWarmUp(items, schedulers);
+                                var schedulers = this._testHost.CreateScenarioSchedulers(warmUpScenarios, ScenarioOperation.WarmUpScenario, null, null);
+                                _ = this._testHost.StartWarmUp(warmUpScenarios, schedulers);
                             }
                             break;
                         }
@@ -218,7 +216,7 @@ namespace NBomber.DomainServices.Cluster.Agent
                             // The reporting manager is created only here. buildFinalStats uses it,
                             // so the command with tag 5 needs this command to have run first.
                             this._reportingManager = NBomber.DomainServices.TestHost.ReportingManager.create(this._dep, schedulers, this._testHost.SessionArgs, this.nodeInfo.NodeType, this._testHost.MetricsActor);
-                            Task<Unit> bombingTask = this._testHost.StartBombing(schedulers, this._reportingManager, MapModule.Empty<string, NBomber.Domain.DomainTypes.Threshold[]>());
+                            _ = this._testHost.StartBombing(schedulers, this._reportingManager, MapModule.Empty<string, NBomber.Domain.DomainTypes.Threshold[]>());
                             break;
                         }
                         case 5:
@@ -243,7 +241,7 @@ namespace NBomber.DomainServices.Cluster.Agent
                             TimeSpan duration = ((AgentCommand.GetRealtimeStats)command)._duration;
                             ValueTuple<FSharpOption<FSharpList<ScenarioStats>>, MetricStats> realtimeStats = this._testHost.GetRealtimeStats(duration);
                             AgentRealtimeStats agentStats = new AgentRealtimeStats(this.agentClient.AgentId, realtimeStats.Item1, realtimeStats.Item2, duration);
-                            Task<FSharpResult<Unit, Errors.IFault>> publishTask = this.agentClient.PublishCommandResult<AgentRealtimeStats>(msg.Headers, agentStats);
+                            _ = this.agentClient.PublishCommandResult<AgentRealtimeStats>(msg.Headers, agentStats);
                             break;
                         }
                         case 7:
@@ -257,7 +255,7 @@ namespace NBomber.DomainServices.Cluster.Agent
                                 // Plugin data and report files are swapped for empty arrays. Only
                                 // the counts, stats and metadata are published to the coordinator.
                                 NodeStats stats = new NodeStats(finalStats.ScenarioStats, finalStats.Metrics, finalStats.Thresholds, finalStats.NodeInfo, finalStats.TestInfo, finalStats.AllRequestCount, finalStats.AllOkCount, finalStats.AllFailCount, finalStats.AllBytes, finalStats.Duration, Array.Empty<PluginData>(), Array.Empty<ReportFile>());
-                                Task<FSharpResult<Unit, Errors.IFault>> publishTask = this.agentClient.PublishCommandResult<NodeStats>(msg.Headers, stats);
+                                _ = this.agentClient.PublishCommandResult<NodeStats>(msg.Headers, stats);
                             }
                             break;
                         }
@@ -268,13 +266,13 @@ namespace NBomber.DomainServices.Cluster.Agent
                             {
                                 // TrySet is used so a repeated finish command does not throw once
                                 // the task is already completed.
-                                bool resultSet = this.tcs.TrySetResult(sessionResult.Value);
+                                _ = this.tcs.TrySetResult(sessionResult.Value);
                             }
                             else
                             {
                                 // With no final statistics the session result is cancelled rather
                                 // than left pending.
-                                bool canceled = this.tcs.TrySetCanceled();
+                                _ = this.tcs.TrySetCanceled();
                             }
                             break;
                         }
@@ -282,13 +280,13 @@ namespace NBomber.DomainServices.Cluster.Agent
                         {
                             // Tag 0 falls through to here. It replies with the agent's current
                             // node info.
-                            Task<FSharpResult<Unit, Errors.IFault>> publishTask = this.agentClient.PublishCommandResult<AgentNodeInfo>(msg.Headers, this.getCurrentAgentInfo());
+                            _ = this.agentClient.PublishCommandResult<AgentNodeInfo>(msg.Headers, this.getCurrentAgentInfo());
                             break;
                         }
                     }
                     result = FSharpResult<Unit, string>.NewOk(null);
                 }
-                if (result.Tag == 1)
+                if (result.IsError)
                 {
                     NBomber.Infra.LogExt.LogError(this._dep, result.ErrorValue);
                 }
@@ -319,12 +317,12 @@ namespace NBomber.DomainServices.Cluster.Agent
             /// </summary>
             internal void subscribeOnCommands()
             {
-                IDisposable commandSubscription = CommonExtensions.SubscribeToObservable<Message<AgentCommand>>(this.agentClient.AgentCommandStream, FSharpFunc<Message<AgentCommand>, Unit>.FromConverter(msg =>
+                _ = CommonExtensions.SubscribeToObservable<Message<AgentCommand>>(this.agentClient.AgentCommandStream, FSharpFunc<Message<AgentCommand>, Unit>.FromConverter(msg =>
                 {
                     this.handleCommand(msg);
                     return null;
                 }));
-                IDisposable clusterSubscription = CommonExtensions.SubscribeToObservable<ClusterCommand>(ObservableModule.Map<Message<ClusterCommand>, ClusterCommand>(FSharpFunc<Message<ClusterCommand>, ClusterCommand>.FromConverter(msg => msg.Payload), this.agentClient.ClusterCommandStream), FSharpFunc<ClusterCommand, Unit>.FromConverter(this.handleClusterCommand));
+                _ = CommonExtensions.SubscribeToObservable<ClusterCommand>(ObservableModule.Map<Message<ClusterCommand>, ClusterCommand>(FSharpFunc<Message<ClusterCommand>, ClusterCommand>.FromConverter(msg => msg.Payload), this.agentClient.ClusterCommandStream), FSharpFunc<ClusterCommand, Unit>.FromConverter(this.handleClusterCommand));
             }
 
             /// <summary>
@@ -336,7 +334,7 @@ namespace NBomber.DomainServices.Cluster.Agent
             {
                 if (command is ClusterCommand.StopTest stopTest)
                 {
-                    Task<Unit> stopTask = this._testHost.StopTest(stopTest._reason);
+                    _ = this._testHost.StopTest(stopTest._reason);
                     return null;
                 }
                 if (command is ClusterCommand._GetClusterInfo)
@@ -417,11 +415,11 @@ namespace NBomber.DomainServices.Cluster.Agent
             }
 
             [DynamicDependency(DynamicallyAccessedMemberTypes.PublicFields | DynamicallyAccessedMemberTypes.NonPublicFields | DynamicallyAccessedMemberTypes.PublicProperties | DynamicallyAccessedMemberTypes.NonPublicProperties, typeof(AgentHost.AgentHostSettings))]
-            internal AgentHostSettings(string agentId, string clusterId, string nATSServerURL, string agentGroup)
+            internal AgentHostSettings(string agentId, string clusterId, string natsServerUrl, string agentGroup)
             {
                 this._agentId = agentId;
                 this._clusterId = clusterId;
-                this._natsServerUrl = nATSServerURL;
+                this._natsServerUrl = natsServerUrl;
                 this._agentGroup = agentGroup;
             }
 
