@@ -2108,17 +2108,15 @@ namespace NBomber.Contracts
             {
                 // Every call makes a new Guid, so each header set gets its own correlation id.
                 // Format "N" writes it as 32 hex digits with no hyphens or braces.
-                Guid correlationId = Guid.NewGuid();
+                string correlationId = Guid.NewGuid().ToString("N");
                 // Passing null as an FSharpOption<string> is F#'s None, so these headers carry no
                 // response topic.
-                return new MessageHeaders(correlationId.ToString("N"), clientId, sessionId, null);
+                return new MessageHeaders(correlationId, clientId, sessionId, null);
             }
             [CompilationArgumentCounts(new int[] { 1, 1 })]
             internal static MessageHeaders genWithRespTopic(string sessionId, string clientId)
             {
-                string correlationId;
-                Guid guid = Guid.NewGuid();
-                correlationId = guid.ToString("N");
+                string correlationId = Guid.NewGuid().ToString("N");
                 // The same string serves as correlation id and response topic. Each call therefore
                 // gets its own topic, which always equals its correlation id.
                 return new MessageHeaders(correlationId, clientId, sessionId, FSharpOption<string>.Some(correlationId));

@@ -264,6 +264,6 @@ namespace NBomber.Contracts.Internal
         /// then returns false.
         /// </summary>
         public sealed override bool Equals(object obj)
-        => (this as IEquatable<NodeSessionResult>).Equals(obj as NodeSessionResult);
+        => Equals(obj as NodeSessionResult);
     }
 }

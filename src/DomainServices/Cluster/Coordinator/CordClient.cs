@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -154,8 +153,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                         {
                             // Every command goes to all agents, under this session's headers. Reply
                             // returns an already completed task, so .Result does not block here.
-                            var result = Reply(settings.AgentsTopic, new Message<AgentCommand>(MessageHeadersModule.gen(_sessionId, settings.ClientId), command)).Result;
-                            return Task.FromResult(result);
+                            return Task.FromResult(Reply(settings.AgentsTopic, new Message<AgentCommand>(MessageHeadersModule.gen(_sessionId, settings.ClientId), command)).Result);
                         }
                         catch (Exception ex)
                         {
@@ -291,11 +289,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 return Retry.retryDuring(
                     timeout,
                     retryDelay,
-                    FSharpFunc<Unit, Task<FSharpResult<Unit, Errors.IFault>>>.FromConverter(async _ =>
-                    {
-                        var res = await WaitOnAgentsInit(agents, responseWait);
-                        return res;
-                    }),
+                    FSharpFunc<Unit, Task<FSharpResult<Unit, Errors.IFault>>>.FromConverter(_ => WaitOnAgentsInit(agents, responseWait)),
                     null);
             }
 
@@ -303,7 +297,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             {
                 // The defaults are a one-second retry delay and RESPONSE_TIMEOUT as the response
                 // wait.
-                return ((ICordClient)this).WaitOnAllAgentsReady(agents, timeout, Constants.ONE_SEC, Constants.Cluster.RESPONSE_TIMEOUT);
+                return WaitOnAllAgentsReady(agents, timeout, Constants.ONE_SEC, Constants.Cluster.RESPONSE_TIMEOUT);
             }
 
             /// <summary>Sends a command to one agent's own topic, again every half second (an agent
@@ -375,7 +369,6 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             }
         }
 
-        [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic", Justification = "no reason for it")]
         internal static NatsCordSettings createSettings(string clusterId, string sessionId)
         {
             // The "N" format gives 32 hex digits with no hyphens, so the id looks like
@@ -385,9 +378,9 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             return new NatsCordSettings(
                 clientId: $"coordinator_{guid}",
                 sessionId: sessionId,
-                agentsTopic: "clusters" + "/" + $"{clusterId}" + "/" + "agents/commands",
-                statsTopic: "clusters" + "/" + $"{clusterId}" + "/" + "stats",
-                clusterTopic: "clusters" + "/" + $"{clusterId}" + "/" + "commands");
+                agentsTopic: $"clusters/{clusterId}/agents/commands",
+                statsTopic: $"clusters/{clusterId}/stats",
+                clusterTopic: $"clusters/{clusterId}/commands");
         }
     }
 }

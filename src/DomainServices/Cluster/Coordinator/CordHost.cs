@@ -187,7 +187,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     var mergeStats = FuncConvert.FromFunc<LoadSimulationStats, IEnumerable<ScenarioStats>, ScenarioStats>(
                         (cordSimulationStats, items) => ClusterStatistics.ScenarioStats.merge(cordSimulationStats, items));
 
-                    var getReportingSink = FuncConvert.FromFunc<ILogger, Scenario, TimeSpan, StatsActor>(
+                    var createStatsActor = FuncConvert.FromFunc<ILogger, Scenario, TimeSpan, StatsActor>(
                         (logger, scenario, reportingInterval) => new StatsActor(logger, scenario, reportingInterval, FSharpOption<FSharpFunc<LoadSimulationStats, FSharpFunc<IEnumerable<ScenarioStats>, ScenarioStats>>>.Some(mergeStats)));
 
                     // Schedulers are built for the cluster's warm-up scenarios.
@@ -197,7 +197,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                         testHost.CreateScenarioSchedulers(clusterWarmupScenarios,
                                                           ScenarioOperation.WarmUpScenario,
                                                           FSharpOption<FSharpFunc<string, int>>.Some(getScenarioClusterCount),
-                                                          FSharpOption<FSharpFunc<ILogger, FSharpFunc<Scenario, FSharpFunc<TimeSpan, StatsActor>>>>.Some(getReportingSink));
+                                                          FSharpOption<FSharpFunc<ILogger, FSharpFunc<Scenario, FSharpFunc<TimeSpan, StatsActor>>>>.Some(createStatsActor));
 
                     // Only agents that host a warm-up scenario are waited on later.
                     var agents = ScenarioCoordinator.filterTargetAgents(clusterWarmupScenarios, agentArgs, allAgents);

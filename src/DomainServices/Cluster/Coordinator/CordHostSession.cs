@@ -74,7 +74,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
             }
 
             /// <summary>
-            /// The session, after the steps the file's header names: warm-up, then bombing on every
+            /// The session, after the steps CordHost.cs's header names: warm-up, then bombing on every
             /// node for the planned duration with realtime stats merged from all nodes, then the
             /// agents' final stats merged with the coordinator's own, thresholds, the console report
             /// and report files, and the end of the session on the agents.

@@ -156,7 +156,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     addMetricsFromAgent(this._schedulersMap, this.metricsActor, stats);
                 }
 
-                Task<ScenarioStats>[] scenarios = this.schedulers
+                Task<ScenarioStats>[] statsTasks = this.schedulers
                     .Select(scheduler =>
                     {
                         var key = new ValueTuple<TimeSpan, string>(currentTime, scheduler._scenario.ScenarioName);
@@ -170,7 +170,7 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                     })
                     .ToArray();
 
-                ScenarioStats[] allRealtimeStats = await Task.WhenAll(scenarios);
+                ScenarioStats[] allRealtimeStats = await Task.WhenAll(statsTasks);
                 MetricStats metricStats = await this.metricsActor.BuildReportingStats(currentTime);
 
                 // Sinks are not awaited, so a slow sink does not delay the live stream.
