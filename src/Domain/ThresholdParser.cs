@@ -76,44 +76,44 @@ internal static partial class ThresholdParser
     {
         // Matching ignores case and surrounding whitespace: "P95" and " p95 " are both accepted.
         // ToLower uses the current culture. The error keeps the caller's untrimmed text.
-        string matchValue = metric.Trim().ToLower();
-        if (string.Equals(matchValue, "rps"))
+        string word = metric.Trim().ToLower();
+        if (string.Equals(word, "rps"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.RPS);
         }
-        else if (string.Equals(matchValue, "percent"))
+        else if (string.Equals(word, "percent"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.Percent);
         }
-        else if (string.Equals(matchValue, "min"))
+        else if (string.Equals(word, "min"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.Min);
         }
-        else if (string.Equals(matchValue, "mean"))
+        else if (string.Equals(word, "mean"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.Mean);
         }
-        else if (string.Equals(matchValue, "max"))
+        else if (string.Equals(word, "max"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.Max);
         }
-        else if (string.Equals(matchValue, "p50"))
+        else if (string.Equals(word, "p50"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.P50);
         }
-        else if (string.Equals(matchValue, "p75"))
+        else if (string.Equals(word, "p75"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.P75);
         }
-        else if (string.Equals(matchValue, "p95"))
+        else if (string.Equals(word, "p95"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.P95);
         }
-        else if (string.Equals(matchValue, "p99"))
+        else if (string.Equals(word, "p99"))
         {
             return FSharpResult<ThresholdParser.MetricType, Errors.IFault>.NewOk(ThresholdParser.MetricType.P99);
         }
-        else if (string.Equals(matchValue, "value"))
+        else if (string.Equals(word, "value"))
         {
             // "value" parses successfully, but the scenario and step builders reject it. It only
             // gets through on the metric path, where the parsed word is not used.
@@ -192,8 +192,7 @@ internal static partial class ThresholdParser
             // scripts therefore pass the pattern but fail this invariant-culture parse. They come
             // back as a value error, not an expression error. The invariant culture makes "." the
             // only decimal separator, whatever the machine's locale.
-            bool matchValue = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out outValue);
-            if (matchValue)
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out outValue))
             {
                 return FSharpResult<ParsedExpression<string, string, double>, Errors.IFault>.NewOk(new ParsedExpression<string, string, double>(metric, @operator, outValue));
             }
@@ -222,8 +221,7 @@ internal static partial class ThresholdParser
                 return FSharpValueOption<NBomber.Contracts.Stats.StatusCodeStats>.ValueNone;
             }
 
-            bool matchValue = string.Equals(stats[index].StatusCode, statusCode);
-            if (matchValue)
+            if (string.Equals(stats[index].StatusCode, statusCode))
             {
                 return FSharpValueOption<NBomber.Contracts.Stats.StatusCodeStats>.NewValueSome(stats[index]);
             }
@@ -238,10 +236,10 @@ internal static partial class ThresholdParser
     /// </summary>
     internal static FSharpValueOption<NBomber.Contracts.Stats.StatusCodeStats> findStatus(NBomber.Contracts.Stats.MeasurementStats okStats, NBomber.Contracts.Stats.MeasurementStats failStats, string statusCode)
     {
-        FSharpValueOption<NBomber.Contracts.Stats.StatusCodeStats> matchValue = ThresholdParser.findStatusCode(okStats.StatusCodes, statusCode, 0);
-        if (matchValue.IsSome)
+        FSharpValueOption<NBomber.Contracts.Stats.StatusCodeStats> okStatus = ThresholdParser.findStatusCode(okStats.StatusCodes, statusCode, 0);
+        if (okStatus.IsSome)
         {
-            return matchValue;
+            return okStatus;
         }
 
         return ThresholdParser.findStatusCode(failStats.StatusCodes, statusCode, 0);
@@ -260,8 +258,7 @@ internal static partial class ThresholdParser
                 return FSharpValueOption<NBomber.Contracts.Metrics.GaugeStats>.ValueNone;
             }
 
-            bool matchValue = string.Equals(gauges[index].MetricName, metricName) && string.Equals(gauges[index].ScenarioName, scnName);
-            if (matchValue)
+            if (string.Equals(gauges[index].MetricName, metricName) && string.Equals(gauges[index].ScenarioName, scnName))
             {
                 return FSharpValueOption<NBomber.Contracts.Metrics.GaugeStats>.NewValueSome(gauges[index]);
             }
@@ -283,8 +280,7 @@ internal static partial class ThresholdParser
                 return FSharpValueOption<NBomber.Contracts.Metrics.CounterStats>.ValueNone;
             }
 
-            bool matchValue = string.Equals(counters[index].MetricName, metricName) && string.Equals(counters[index].ScenarioName, scnName);
-            if (matchValue)
+            if (string.Equals(counters[index].MetricName, metricName) && string.Equals(counters[index].ScenarioName, scnName))
             {
                 return FSharpValueOption<NBomber.Contracts.Metrics.CounterStats>.NewValueSome(counters[index]);
             }
@@ -349,102 +345,84 @@ internal static partial class ThresholdParser
         {
             if (metric.IsRPS)
             {
-                ScenarioOkRpsCheck fn = new ScenarioOkRpsCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioOkRpsCheck(operatorFn, value));
             }
             else if (metric.IsPercent)
             {
-                ScenarioOkPercentCheck fn0 = new ScenarioOkPercentCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn0);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioOkPercentCheck(operatorFn, value));
             }
         }
         else if (thrType.IsFailRequest)
         {
             if (metric.IsRPS)
             {
-                ScenarioFailRpsCheck fn1 = new ScenarioFailRpsCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn1);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioFailRpsCheck(operatorFn, value));
             }
             else if (metric.IsPercent)
             {
-                ScenarioFailPercentCheck fn2 = new ScenarioFailPercentCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn2);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioFailPercentCheck(operatorFn, value));
             }
         }
         else if (thrType.IsOkLatency)
         {
             if (metric.IsMin)
             {
-                ScenarioLatencyMinCheck fn3 = new ScenarioLatencyMinCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn3);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyMinCheck(operatorFn, value));
             }
             else if (metric.IsMean)
             {
-                ScenarioLatencyMeanCheck fn4 = new ScenarioLatencyMeanCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn4);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyMeanCheck(operatorFn, value));
             }
             else if (metric.IsMax)
             {
-                ScenarioLatencyMaxCheck fn5 = new ScenarioLatencyMaxCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn5);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyMaxCheck(operatorFn, value));
             }
             else if (metric.IsP50)
             {
-                ScenarioLatencyP50Check fn6 = new ScenarioLatencyP50Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn6);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyP50Check(operatorFn, value));
             }
             else if (metric.IsP75)
             {
-                ScenarioLatencyP75Check fn7 = new ScenarioLatencyP75Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn7);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyP75Check(operatorFn, value));
             }
             else if (metric.IsP95)
             {
-                ScenarioLatencyP95Check fn8 = new ScenarioLatencyP95Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn8);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyP95Check(operatorFn, value));
             }
             else if (metric.IsP99)
             {
-                ScenarioLatencyP99Check fn9 = new ScenarioLatencyP99Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn9);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioLatencyP99Check(operatorFn, value));
             }
         }
         else if (thrType.IsOkDataTransfer)
         {
             if (metric.IsMin)
             {
-                ScenarioDataTransferMinCheck fn10 = new ScenarioDataTransferMinCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn10);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferMinCheck(operatorFn, value));
             }
             else if (metric.IsMean)
             {
-                ScenarioDataTransferMeanCheck fn11 = new ScenarioDataTransferMeanCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn11);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferMeanCheck(operatorFn, value));
             }
             else if (metric.IsMax)
             {
-                ScenarioDataTransferMaxCheck fn12 = new ScenarioDataTransferMaxCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn12);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferMaxCheck(operatorFn, value));
             }
             else if (metric.IsP50)
             {
-                ScenarioDataTransferP50Check fn13 = new ScenarioDataTransferP50Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn13);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferP50Check(operatorFn, value));
             }
             else if (metric.IsP75)
             {
-                ScenarioDataTransferP75Check fn14 = new ScenarioDataTransferP75Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn14);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferP75Check(operatorFn, value));
             }
             else if (metric.IsP95)
             {
-                ScenarioDataTransferP95Check fn15 = new ScenarioDataTransferP95Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn15);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferP95Check(operatorFn, value));
             }
             else if (metric.IsP99)
             {
-                ScenarioDataTransferP99Check fn16 = new ScenarioDataTransferP99Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn16);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioDataTransferP99Check(operatorFn, value));
             }
         }
         else if (thrType.IsStatusCode)
@@ -453,9 +431,7 @@ internal static partial class ThresholdParser
             ThresholdParser.ThresholdType.StatusCode statusCodeType = (ThresholdParser.ThresholdType.StatusCode)thrType;
             if (metric.IsPercent)
             {
-                string code = statusCodeType.statusCode;
-                ScenarioStatusCodeCheck fn17 = new ScenarioStatusCodeCheck(operatorFn, value, code);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(fn17);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault>.NewOk(new ScenarioStatusCodeCheck(operatorFn, value, statusCodeType.statusCode));
             }
         }
 
@@ -477,102 +453,84 @@ internal static partial class ThresholdParser
         {
             if (metric.IsRPS)
             {
-                StepOkRpsCheck fn = new StepOkRpsCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepOkRpsCheck(operatorFn, value));
             }
             else if (metric.IsPercent)
             {
-                StepOkPercentCheck fn0 = new StepOkPercentCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn0);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepOkPercentCheck(operatorFn, value));
             }
         }
         else if (thrType.IsFailRequest)
         {
             if (metric.IsRPS)
             {
-                StepFailRpsCheck fn1 = new StepFailRpsCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn1);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepFailRpsCheck(operatorFn, value));
             }
             else if (metric.IsPercent)
             {
-                StepFailPercentCheck fn2 = new StepFailPercentCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn2);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepFailPercentCheck(operatorFn, value));
             }
         }
         else if (thrType.IsOkLatency)
         {
             if (metric.IsMin)
             {
-                StepLatencyMinCheck fn3 = new StepLatencyMinCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn3);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyMinCheck(operatorFn, value));
             }
             else if (metric.IsMean)
             {
-                StepLatencyMeanCheck fn4 = new StepLatencyMeanCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn4);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyMeanCheck(operatorFn, value));
             }
             else if (metric.IsMax)
             {
-                StepLatencyMaxCheck fn5 = new StepLatencyMaxCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn5);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyMaxCheck(operatorFn, value));
             }
             else if (metric.IsP50)
             {
-                StepLatencyP50Check fn6 = new StepLatencyP50Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn6);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyP50Check(operatorFn, value));
             }
             else if (metric.IsP75)
             {
-                StepLatencyP75Check fn7 = new StepLatencyP75Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn7);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyP75Check(operatorFn, value));
             }
             else if (metric.IsP95)
             {
-                StepLatencyP95Check fn8 = new StepLatencyP95Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn8);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyP95Check(operatorFn, value));
             }
             else if (metric.IsP99)
             {
-                StepLatencyP99Check fn9 = new StepLatencyP99Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn9);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepLatencyP99Check(operatorFn, value));
             }
         }
         else if (thrType.IsOkDataTransfer)
         {
             if (metric.IsMin)
             {
-                StepDataTransferMinCheck fn10 = new StepDataTransferMinCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn10);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferMinCheck(operatorFn, value));
             }
             else if (metric.IsMean)
             {
-                StepDataTransferMeanCheck fn11 = new StepDataTransferMeanCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn11);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferMeanCheck(operatorFn, value));
             }
             else if (metric.IsMax)
             {
-                StepDataTransferMaxCheck fn12 = new StepDataTransferMaxCheck(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn12);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferMaxCheck(operatorFn, value));
             }
             else if (metric.IsP50)
             {
-                StepDataTransferP50Check fn13 = new StepDataTransferP50Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn13);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferP50Check(operatorFn, value));
             }
             else if (metric.IsP75)
             {
-                StepDataTransferP75Check fn14 = new StepDataTransferP75Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn14);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferP75Check(operatorFn, value));
             }
             else if (metric.IsP95)
             {
-                StepDataTransferP95Check fn15 = new StepDataTransferP95Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn15);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferP95Check(operatorFn, value));
             }
             else if (metric.IsP99)
             {
-                StepDataTransferP99Check fn16 = new StepDataTransferP99Check(operatorFn, value);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn16);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepDataTransferP99Check(operatorFn, value));
             }
         }
         else if (thrType.IsStatusCode)
@@ -580,9 +538,7 @@ internal static partial class ThresholdParser
             ThresholdParser.ThresholdType.StatusCode statusCodeType = (ThresholdParser.ThresholdType.StatusCode)thrType;
             if (metric.IsPercent)
             {
-                string code = statusCodeType.statusCode;
-                StepStatusCodeCheck fn17 = new StepStatusCodeCheck(operatorFn, value, code);
-                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(fn17);
+                return FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault>.NewOk(new StepStatusCodeCheck(operatorFn, value, statusCodeType.statusCode));
             }
         }
 
@@ -603,9 +559,7 @@ internal static partial class ThresholdParser
             // Tag 5 is only constructed as the Metric subclass, so this cast cannot fail once
             // IsMetric holds.
             ThresholdParser.ThresholdType.Metric metricType = (ThresholdParser.ThresholdType.Metric)thrType;
-            string metricName = metricType.metric;
-            MetricCheck fn = new MetricCheck(scnName, operatorFn, value, metricName);
-            return FSharpResult<FSharpFunc<NBomber.Contracts.Metrics.MetricStats, bool>, Errors.IFault>.NewOk(fn);
+            return FSharpResult<FSharpFunc<NBomber.Contracts.Metrics.MetricStats, bool>, Errors.IFault>.NewOk(new MetricCheck(scnName, operatorFn, value, metricType.metric));
         }
 
         // Only the Metric threshold type can target custom metrics. The metric word parsed from
@@ -630,41 +584,41 @@ internal static partial class ThresholdParser
         // check, and its Step value only ends up in the stored step name.
         if (setting.Metric != null)
         {
-            FSharpResult<FSharpFunc<NBomber.Contracts.Metrics.MetricStats, bool>, Errors.IFault> matchValue = ThresholdParser.createMetricCheckFunc(thresholdType, scnName, operatorFn, resultExpr.Value);
-            if (matchValue.IsOk)
+            FSharpResult<FSharpFunc<NBomber.Contracts.Metrics.MetricStats, bool>, Errors.IFault> metricCheck = ThresholdParser.createMetricCheckFunc(thresholdType, scnName, operatorFn, resultExpr.Value);
+            if (metricCheck.IsOk)
             {
-                FSharpFunc<NBomber.Contracts.Metrics.MetricStats, bool> checkFunc = matchValue.ResultValue;
+                FSharpFunc<NBomber.Contracts.Metrics.MetricStats, bool> checkFunc = metricCheck.ResultValue;
                 checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewOk(DomainTypes.ThresholdCheck.NewCheckMetric(checkFunc));
             }
             else
             {
-                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewError(matchValue.ErrorValue);
+                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewError(metricCheck.ErrorValue);
             }
         }
         else if (setting.Step != null)
         {
-            FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault> matchValue0 = ThresholdParser.createStepCheckFunc(thresholdType, metric, operatorFn, resultExpr.Value);
-            if (matchValue0.IsOk)
+            FSharpResult<FSharpFunc<NBomber.Contracts.Stats.StepStats, bool>, Errors.IFault> stepCheck = ThresholdParser.createStepCheckFunc(thresholdType, metric, operatorFn, resultExpr.Value);
+            if (stepCheck.IsOk)
             {
-                FSharpFunc<NBomber.Contracts.Stats.StepStats, bool> checkFunc0 = matchValue0.ResultValue;
-                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewOk(DomainTypes.ThresholdCheck.NewCheckStep(checkFunc0));
+                FSharpFunc<NBomber.Contracts.Stats.StepStats, bool> checkFunc = stepCheck.ResultValue;
+                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewOk(DomainTypes.ThresholdCheck.NewCheckStep(checkFunc));
             }
             else
             {
-                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewError(matchValue0.ErrorValue);
+                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewError(stepCheck.ErrorValue);
             }
         }
         else
         {
-            FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault> matchValue1 = ThresholdParser.createScenarioCheckFunc(thresholdType, metric, operatorFn, resultExpr.Value);
-            if (matchValue1.IsOk)
+            FSharpResult<FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool>, Errors.IFault> scenarioCheck = ThresholdParser.createScenarioCheckFunc(thresholdType, metric, operatorFn, resultExpr.Value);
+            if (scenarioCheck.IsOk)
             {
-                FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool> checkFunc1 = matchValue1.ResultValue;
-                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewOk(DomainTypes.ThresholdCheck.NewCheckScenario(checkFunc1));
+                FSharpFunc<NBomber.Contracts.Stats.ScenarioStats, bool> checkFunc = scenarioCheck.ResultValue;
+                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewOk(DomainTypes.ThresholdCheck.NewCheckScenario(checkFunc));
             }
             else
             {
-                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewError(matchValue1.ErrorValue);
+                checkResult = FSharpResult<DomainTypes.ThresholdCheck, Errors.IFault>.NewError(scenarioCheck.ErrorValue);
             }
         }
 
@@ -674,8 +628,6 @@ internal static partial class ThresholdParser
         }
 
         DomainTypes.ThresholdCheck check = checkResult.ResultValue;
-        FSharpOption<NBomber.Configuration.ThresholdSetting> settings = FSharpOption<NBomber.Configuration.ThresholdSetting>.Some(setting);
-        string scenario = scnName;
         FSharpOption<string> stepSetting = setting.Step;
         string step;
         if (stepSetting != null)
@@ -697,7 +649,6 @@ internal static partial class ThresholdParser
         FSharpOption<TimeSpan> checkWindow = setting.CheckWindow;
         // An absent check window becomes TimeSpan.Zero. The failure threshold, by contrast, is
         // passed on as an option unchanged.
-        TimeSpan defaultCheckWindow = TimeSpan.Zero;
         TimeSpan checkWindowValue;
         if (checkWindow != null)
         {
@@ -705,10 +656,10 @@ internal static partial class ThresholdParser
         }
         else
         {
-            checkWindowValue = defaultCheckWindow;
+            checkWindowValue = TimeSpan.Zero;
         }
 
-        return FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewOk(new DomainTypes.Threshold(settings, scenario, step, check, expression, failureThreshold, checkWindowValue, "", 0));
+        return FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewOk(new DomainTypes.Threshold(FSharpOption<NBomber.Configuration.ThresholdSetting>.Some(setting), scnName, step, check, expression, failureThreshold, checkWindowValue, "", 0));
     }
 
     internal static FSharpResult<DomainTypes.Threshold, Errors.IFault> mapParseError(NBomber.Configuration.ThresholdSetting setting, FSharpResult<DomainTypes.Threshold, Errors.IFault> input, Microsoft.FSharp.Core.Unit unitVar)
@@ -718,13 +669,13 @@ internal static partial class ThresholdParser
         Errors.IFault err = input.ErrorValue;
         // An error of any fault type other than ThresholdError gives ValueNone here and is
         // returned as is.
-        FSharpValueOption<Errors.ThresholdError> matchValue = Errors.tryCastFault<Errors.ThresholdError>(err);
+        FSharpValueOption<Errors.ThresholdError> thresholdError = Errors.tryCastFault<Errors.ThresholdError>(err);
         Errors.IFault error;
-        if (matchValue.IsSome
-            && (matchValue.Item.IsParseCheckExpressionError
-                || matchValue.Item.IsParseValueError
-                || matchValue.Item.IsParseOperatorError
-                || matchValue.Item.IsParseMetricError))
+        if (thresholdError.IsSome
+            && (thresholdError.Item.IsParseCheckExpressionError
+                || thresholdError.Item.IsParseValueError
+                || thresholdError.Item.IsParseOperatorError
+                || thresholdError.Item.IsParseMetricError))
         {
             // Only the four parse errors are rewritten into a setting error. That error carries
             // the setting as JSON, with absent options left out, plus the original message.
@@ -747,43 +698,43 @@ internal static partial class ThresholdParser
     /// </summary>
     internal static FSharpResult<DomainTypes.Threshold, Errors.IFault> parseSetting(string scnName, NBomber.Configuration.ThresholdSetting setting)
     {
-        FSharpResult<ThresholdParser.ThresholdType, Errors.IFault> matchValue = ThresholdParser.parseThresholdType(setting);
-        FSharpResult<DomainTypes.Threshold, Errors.IFault> f;
-        if (!matchValue.IsOk)
+        FSharpResult<ThresholdParser.ThresholdType, Errors.IFault> thresholdTypeResult = ThresholdParser.parseThresholdType(setting);
+        FSharpResult<DomainTypes.Threshold, Errors.IFault> thresholdResult;
+        if (!thresholdTypeResult.IsOk)
         {
-            f = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(matchValue.ErrorValue);
+            thresholdResult = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(thresholdTypeResult.ErrorValue);
         }
         else
         {
-            ThresholdParser.ThresholdType thresholdType = matchValue.ResultValue;
+            ThresholdParser.ThresholdType thresholdType = thresholdTypeResult.ResultValue;
             string checkExpr = ThresholdParser.getCheckExpression(thresholdType, setting);
-            FSharpResult<ParsedExpression<string, string, double>, Errors.IFault> matchValue0 = ThresholdParser.parseCheckExpression(checkExpr);
-            if (!matchValue0.IsOk)
+            FSharpResult<ParsedExpression<string, string, double>, Errors.IFault> expressionResult = ThresholdParser.parseCheckExpression(checkExpr);
+            if (!expressionResult.IsOk)
             {
-                f = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(matchValue0.ErrorValue);
+                thresholdResult = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(expressionResult.ErrorValue);
             }
             else
             {
-                ParsedExpression<string, string, double> result = matchValue0.ResultValue;
-                FSharpResult<ThresholdParser.MetricType, Errors.IFault> matchValue1 = ThresholdParser.parseMetric(result.Metric);
-                if (!matchValue1.IsOk)
+                ParsedExpression<string, string, double> parsedExpr = expressionResult.ResultValue;
+                FSharpResult<ThresholdParser.MetricType, Errors.IFault> metricResult = ThresholdParser.parseMetric(parsedExpr.Metric);
+                if (!metricResult.IsOk)
                 {
-                    f = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(matchValue1.ErrorValue);
+                    thresholdResult = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(metricResult.ErrorValue);
                 }
                 else
                 {
-                    ThresholdParser.MetricType metric = matchValue1.ResultValue;
+                    ThresholdParser.MetricType metric = metricResult.ResultValue;
                     // The regex only lets through the same operator strings that parseOperator
                     // accepts, so a ParseOperatorError cannot come out of this path. If an
                     // operator is added to one, add it to the other as well.
-                    FSharpResult<FSharpFunc<double, FSharpFunc<double, bool>>, Errors.IFault> operatorResult = ThresholdParser.parseOperator<double>(result.Operator);
+                    FSharpResult<FSharpFunc<double, FSharpFunc<double, bool>>, Errors.IFault> operatorResult = ThresholdParser.parseOperator<double>(parsedExpr.Operator);
                     if (!operatorResult.IsOk)
                     {
-                        f = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(operatorResult.ErrorValue);
+                        thresholdResult = FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewError(operatorResult.ErrorValue);
                     }
                     else
                     {
-                        f = ThresholdParser.createThreshold(scnName, setting, thresholdType, checkExpr, result, metric, operatorResult, null);
+                        thresholdResult = ThresholdParser.createThreshold(scnName, setting, thresholdType, checkExpr, parsedExpr, metric, operatorResult, null);
                     }
                 }
             }
@@ -791,14 +742,14 @@ internal static partial class ThresholdParser
 
         // Every failure, from any step above, goes through mapParseError. This way parse failures
         // are reported together with the offending setting.
-        if (!f.IsOk)
+        if (!thresholdResult.IsOk)
         {
-            return ThresholdParser.mapParseError(setting, f, null);
+            return ThresholdParser.mapParseError(setting, thresholdResult, null);
         }
         else
         {
             // The Ok value is rewrapped unchanged.
-            return FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewOk(f.ResultValue);
+            return FSharpResult<DomainTypes.Threshold, Errors.IFault>.NewOk(thresholdResult.ResultValue);
         }
     }
 
@@ -1994,7 +1945,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.ScenarioStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.MeanBytes, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.MeanBytes, this.value);
         }
     }
 
@@ -2030,7 +1981,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.ScenarioStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent50, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent50, this.value);
         }
     }
 
@@ -2048,7 +1999,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.ScenarioStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent75, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent75, this.value);
         }
     }
 
@@ -2066,7 +2017,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.ScenarioStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent95, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent95, this.value);
         }
     }
 
@@ -2084,7 +2035,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.ScenarioStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent99, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent99, this.value);
         }
     }
 
@@ -2110,8 +2061,8 @@ internal static partial class ThresholdParser
         {
             // The ok list is searched before the fail list. If a code appears in both, the ok
             // entry's percentage is the one compared.
-            FSharpValueOption<StatusCodeStats> matchValue = ThresholdParser.findStatus(stats.Ok, stats.Fail, this.code);
-            if (matchValue.IsNone)
+            FSharpValueOption<StatusCodeStats> status = ThresholdParser.findStatus(stats.Ok, stats.Fail, this.code);
+            if (status.IsNone)
             {
                 // A status code that was never recorded makes the check return true. A limit such
                 // as "percent > 0" for an absent code therefore does not report the absence.
@@ -2119,10 +2070,10 @@ internal static partial class ThresholdParser
             }
             else
             {
-                StatusCodeStats code = matchValue.Item;
+                StatusCodeStats codeStats = status.Item;
                 // The percentage is converted to double. Example: a code at 3 percent against
                 // "percent < 5" gives 3 < 5, which is true.
-                return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)code.Percent, this.value);
+                return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)codeStats.Percent, this.value);
             }
         }
     }
@@ -2363,7 +2314,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.StepStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.MeanBytes, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.MeanBytes, this.value);
         }
     }
 
@@ -2399,7 +2350,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.StepStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent50, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent50, this.value);
         }
     }
 
@@ -2417,7 +2368,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.StepStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent75, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent75, this.value);
         }
     }
 
@@ -2435,7 +2386,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.StepStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent95, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent95, this.value);
         }
     }
 
@@ -2453,7 +2404,7 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.StepStats stats)
         {
-            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)stats.Ok.DataTransfer.Percent99, this.value);
+            return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, stats.Ok.DataTransfer.Percent99, this.value);
         }
     }
 
@@ -2476,8 +2427,8 @@ internal static partial class ThresholdParser
 
         public override bool Invoke(NBomber.Contracts.Stats.StepStats stats)
         {
-            FSharpValueOption<StatusCodeStats> matchValue = ThresholdParser.findStatus(stats.Ok, stats.Fail, this.code);
-            if (matchValue.IsNone)
+            FSharpValueOption<StatusCodeStats> status = ThresholdParser.findStatus(stats.Ok, stats.Fail, this.code);
+            if (status.IsNone)
             {
                 // As in the scenario variant, an unrecorded status code returns true. The ok list
                 // is searched before the fail list.
@@ -2485,10 +2436,10 @@ internal static partial class ThresholdParser
             }
             else
             {
-                StatusCodeStats code = matchValue.Item;
+                StatusCodeStats codeStats = status.Item;
                 // The step's percentage for this code is converted to double and compared with the
                 // limit.
-                return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)code.Percent, this.value);
+                return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, (double)codeStats.Percent, this.value);
             }
         }
     }
@@ -2517,8 +2468,8 @@ internal static partial class ThresholdParser
         {
             // Name matching here is ordinal and case-sensitive, for both the metric name and the
             // scenario name.
-            FSharpValueOption<double> matchValue = ThresholdParser.findMetric(metrics, this.scnName, this.metric);
-            if (matchValue.IsNone)
+            FSharpValueOption<double> found = ThresholdParser.findMetric(metrics, this.scnName, this.metric);
+            if (found.IsNone)
             {
                 // A metric name with no counter or gauge, neither under the scenario nor globally,
                 // makes the check return true.
@@ -2526,9 +2477,9 @@ internal static partial class ThresholdParser
             }
             else
             {
-                double metric = matchValue.Item;
+                double metricValue = found.Item;
                 // Counter and gauge values are compared the same way once converted to double.
-                return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, metric, this.value);
+                return Microsoft.FSharp.Core.FSharpFunc<double, double>.InvokeFast<bool>(this.operatorFn, metricValue, this.value);
             }
         }
     }
