@@ -125,12 +125,12 @@ namespace LoadCluster.Tests
             Assert.Equal(5, throws.StepStats.Single(x => x.StepName == "after").Ok.Request.Count);
             var slow = run.Scenario("cancelled").StepStats.Single().Fail;
             Assert.Equal(3, slow.Request.Count);
-            Assert.Contains(slow.StatusCodes, x => x.StatusCode == ResponseInternal_timeoutCode);
+            Assert.Contains(slow.StatusCodes, x => x.StatusCode == timeoutCode);
             Assert.Equal(4, run.Scenario("restart").StepStats.Single(x => x.StepName == "fails").Fail.Request.Count);
             Assert.Equal(0, afterRestart);
         }
 
-        private static readonly string ResponseInternal_timeoutCode = NBomber.Contracts.Internal.ResponseInternal.failTimeout<object>().StatusCode;
+        private static readonly string timeoutCode = NBomber.Contracts.Internal.ResponseInternal.failTimeout<object>().StatusCode;
 
         [Fact]
         public async Task the_reserved_step_name_stops_the_test_and_goes_out_as_a_cluster_command()

@@ -49,8 +49,8 @@ namespace LoadCluster.Tests
             };
             foreach (var s in settings)
             {
-                Assert.True(checkScenario(s, good), JsonExtText(s));
-                Assert.False(checkScenario(s, bad), JsonExtText(s));
+                Assert.True(checkScenario(s, good), settingJson(s));
+                Assert.False(checkScenario(s, bad), settingJson(s));
             }
 
             var stepCheck = (DomainTypes.ThresholdCheck.CheckStep)parse(setting(okLatency: "mean < 100", step: "login")).check;
@@ -64,7 +64,7 @@ namespace LoadCluster.Tests
             Assert.Equal("scn", metric.scenarioName);
         }
 
-        private static string JsonExtText(ThresholdSetting s) => NBomber.Extensions.Internal.JsonFSharp.serializeOmitNone(s);
+        private static string settingJson(ThresholdSetting s) => NBomber.Extensions.Internal.JsonFSharp.serializeOmitNone(s);
 
         [Fact]
         public void malformed_expression_unknown_metric_and_incompatible_pairing_give_their_errors()
