@@ -113,8 +113,10 @@ namespace NBomber.DomainServices.Cluster.Coordinator
                 // of its own targets.
                 var cordTargets = cordArgs.ClusterSettings.CoordinatorTargetScenarios.Value;
                 var getScenarioClusterCount = FuncConvert.FromFunc((string scnName) =>
-                    agents.Count(x => ScenarioCoordinator.getScenarioAgentGroups(agentArgs, scnName).Contains(x.AgentGroup))
-                    + (cordTargets.Contains(scnName) ? 1 : 0));
+                {
+                    var groups = ScenarioCoordinator.getScenarioAgentGroups(agentArgs, scnName);
+                    return agents.Count(x => groups.Contains(x.AgentGroup)) + (cordTargets.Contains(scnName) ? 1 : 0);
+                });
 
                 var warmUp = await startWarmUp(testHost, cordClient, agents, agentArgs, clusterTargets, getScenarioClusterCount);
                 if (warmUp.IsError) return error(warmUp.ErrorValue);
